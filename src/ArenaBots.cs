@@ -190,7 +190,7 @@ namespace ArenaPvP
                 bot.Rewards.Clear();
                 // In Random selection mode bots start at match.Cap. In every other mode they start
                 // at level 1.
-                bot.Level = match.Rules.Selection == SelectionMode.Random ? match.Cap : 1;
+                bot.Level = match.Rules.Selection == ItemSelection.Random ? match.Cap : 1;
                 // Only bots added after the match clock has started, and not as starting bots,
                 // count as late entrants.
                 bot.LateEntrant = !starting && match.Elapsed > 0;

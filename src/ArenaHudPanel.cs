@@ -89,10 +89,10 @@ namespace ArenaPvP {
             // Precedence: finished, then warmup countdown, then elapsed match time.
             builder.Append(view.Finished ? "Match complete" : view.Warmup > 0f ? "Warmup " + Clock(view.Warmup) : "Match " + Clock(view.Elapsed));
             // Hill shows its charge target. Otherwise a kill limit appears only when positive.
-            if (view.Mode == (int)ArenaMode.Hill && view.Hill != null)
+            if (view.Mode == (int)ArenaMode.KOTH && view.Hill != null)
                 builder.Append(" · first to ").Append(view.Hill.Target).Append(" charges");
             else if (view.KillLimit > 0) builder.Append(" · first to ").Append(view.KillLimit);
-            if (view.Mode == (int)ArenaMode.TDM)
+            if (view.Mode == (int)ArenaMode.Teams)
                 builder.Append($"\n<color=#E63847>Red {view.RedKills}</color> · <color=#3891F2>Blue {view.BlueKills}</color>");
             builder.Append("\nLevel cap ").Append(view.Cap);
             string selection = view.Selection == (int)ItemSelection.Weighted ? "Weighted" : ((ItemSelection)view.Selection).ToString();

@@ -57,7 +57,7 @@ namespace ArenaPvP
             End();
             Rules = settings;
             pool = new ItemPool(Run.instance, settings);
-            if (settings.Mode != ArenaMode.Standard)
+            if (settings.Mode != ArenaMode.FFA)
             {
                 // The team shuffle is seeded from the run seed mixed with a fixed constant, so the
                 // same run seed gives the same order. OrderBy draws one key per user.
@@ -155,7 +155,7 @@ namespace ArenaPvP
             if (!Plugin.Active || !NetworkServer.active || Rules == null) return;
             // Sorting by UserId gives the balancer the same input regardless of dictionary order.
             ArenaPlayer[] connected = AllPlayers.Where(p => p.Connected).OrderBy(p => p.UserId).ToArray();
-            if (Rules.Mode == ArenaMode.Standard)
+            if (Rules.Mode == ArenaMode.FFA)
             {
                 // Side -1 means no team.
                 foreach (ArenaPlayer player in connected) player.Side = -1;
@@ -404,14 +404,14 @@ namespace ArenaPvP
         /// Sides are keyed by netId.Value, the same key used when teams are balanced in Begin.
         /// </summary>
         internal int SideFor(NetworkUser user) =>
-            user && Rules != null && Rules.Mode != ArenaMode.Standard ? teamRoster.Side(user.netId.Value) : -1;
+            user && Rules != null && Rules.Mode != ArenaMode.FFA ? teamRoster.Side(user.netId.Value) : -1;
         /// <summary>
-        /// Rules must be set. In Standard mode any two distinct players are opponents. In team
+        /// Rules must be set. In FFA mode any two distinct players are opponents. In team
         /// modes both need an assigned side, and the sides must differ.
         /// </summary>
         internal bool AreOpponents(ArenaPlayer a, ArenaPlayer b) =>
             a != null && b != null && !ReferenceEquals(a, b) &&
-            (Rules.Mode == ArenaMode.Standard || (a.Side >= 0 && b.Side >= 0 && a.Side != b.Side));
+            (Rules.Mode == ArenaMode.FFA || (a.Side >= 0 && b.Side >= 0 && a.Side != b.Side));
 
         /// <summary>True for real players and descendants of their delegated bots.</summary>
         internal static bool IsPlayerOrOwned(CharacterMaster master) =>
@@ -737,7 +737,7 @@ namespace ArenaPvP
             // Players level on kills are all listed as winners.
             IEnumerable<string> winners = all.Where(p => p.Kills == best).Select(p => SafeName(p.Name));
             Result = string.Join(" & ", winners.ToArray()) + " won with " + best + " kills!";
-            if (Rules.Mode != ArenaMode.Standard)
+            if (Rules.Mode != ArenaMode.FFA)
             {
                 // KOTH score is captures plus partial charge, so 2 captures and 0.5 charge score
                 // 2.5. Near-equal floats count as a tie.

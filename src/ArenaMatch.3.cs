@@ -182,7 +182,7 @@ namespace ArenaPvP {
       foreach (var player in match.Players.Values.Where(p => p.Connected)) {
         var offer = player.Rewards.First;
         var settings = match.Rules;
-        float interval = settings.Selection == ArenaSelection.Random ? settings.RandomLevelSeconds : settings.CapInterval;
+        float interval = settings.Selection == ItemSelection.Random ? settings.RandomLevelSeconds : settings.CapInterval;
         var view = new MatchView {
           UserId = player.UserId, RunId = Run.instance.netId.Value,
           Elapsed = match.Elapsed, Warmup = match.WarmupRemaining,
@@ -205,7 +205,7 @@ namespace ArenaPvP {
           ScrapTier = offer == null ? -1 : offer.ScrapTier,
           Mode = (int)settings.Mode, OwnSide = player.Side, RedKills = match.TeamKills[0], BlueKills = match.TeamKills[1],
           Hill = settings.Mode == ArenaMode.KOTH ? match.Hill.View(settings) : null,
-          LevelEnabled = settings.AllowLevel && settings.Selection != ArenaSelection.Random,
+          LevelEnabled = settings.AllowLevel && settings.Selection != ItemSelection.Random,
           CanLevel = settings.AllowLevel && player.Level < match.Cap,
           NoFallDamage = settings.NoFallDamage,
           Players = players

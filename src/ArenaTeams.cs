@@ -57,7 +57,7 @@ namespace ArenaPvP {
             if (!human && (slot == null || !slot.IsBot)) return;
             // In side modes the index is 0 or 1. In free-for-all, bots count down from the last
             // slot and humans take roster slots from the front.
-            int team = match && match.Rules != null && match.Rules.Mode != ArenaMode.FreeForAll ? (slot != null ? slot.Side : match.SideFor(human))
+            int team = match && match.Rules != null && match.Rules.Mode != ArenaMode.FFA ? (slot != null ? slot.Side : match.SideFor(human))
                 : slot != null && slot.IsBot ? slots.Count - 1 - slot.BotOrdinal : roster.GetOrAssign(human.id);
             // A negative index means no slot is left. The warning shows once until Restore.
             if (team < 0) {
@@ -83,7 +83,7 @@ namespace ArenaPvP {
         internal static int SideOf(CharacterMaster master) {
             if (!Plugin.Active || !master) return -1;
             MatchView view = ArenaUI.Instance ? ArenaUI.Instance.CurrentMatch : null;
-            bool usesSides = NetworkServer.active && ArenaMatch.Instance && ArenaMatch.Instance.Rules != null ? ArenaMatch.Instance.Rules.Mode != ArenaMode.FreeForAll
+            bool usesSides = NetworkServer.active && ArenaMatch.Instance && ArenaMatch.Instance.Rules != null ? ArenaMatch.Instance.Rules.Mode != ArenaMode.FFA
                 : view != null && view.Mode != 0;
             if (!usesSides) return -1;
             // Only the first two slots count as sides.

@@ -1,6 +1,8 @@
 namespace ArenaPvP;
 using System;
 
+public enum BotBuildKind { OnHit, Critical, SkillCaster, Bulwark }
+
 public sealed class BotBuildItem {
     public int Pickup;
     public int Owned;
@@ -46,7 +48,7 @@ public static class BotBuildRules {
     };
 
     /// <summary>
-    /// Hill mode forces Bulwark for every third identity before the per-body split, so each body
+    /// KOTH mode forces Bulwark for every third identity before the per-body split, so each body
     /// alternates between two builds by identity.
     /// </summary>
     public static BotBuildKind ForBody(string body, int identity, bool hill) {

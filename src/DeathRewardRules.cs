@@ -10,14 +10,19 @@ using TeamCatalog = RoR2.TeamCatalog;
 using BaseConVar = BepInEx.Configuration.ConfigEntryBase;
 
 namespace ArenaPvP {
+    public struct DeathRewardPlan {
+        public bool RequiresChoice;
+        public int VictimRewards, KillerRewards, CatchupRewards;
+    }
+
     public static class DeathRewardRules {
         public static DeathRewardPlan Create(bool voidDeath, ItemSelection selection, RespawnRule respawn, bool onDeath, bool onKill, bool catchup, int deathAmount, int killAmount) {
             // Void deaths grant nothing.
             if (voidDeath) return default(DeathRewardPlan);
             int victimAmount = onDeath ? Math.Max(0, deathAmount) : 0;
-            // A choice is needed only when the victim is rewarded, the selection is not Item and
-            // respawn is not Off. Catch-up adds one reward only when the victim is rewarded.
-            bool requiresChoice = victimAmount > 0 && selection != ItemSelection.Item && respawn != RespawnRule.Off;
+            // A choice is needed only when the victim is rewarded, the selection is not Random
+            // and respawn is not Timer. Catch-up adds one reward only when the victim is rewarded.
+            bool requiresChoice = victimAmount > 0 && selection != ItemSelection.Random && respawn != RespawnRule.Timer;
             return new DeathRewardPlan {
                 RequiresChoice = requiresChoice,
                 VictimRewards = victimAmount,

@@ -125,10 +125,10 @@ internal sealed class ItemPool {
     internal bool CanOffer(ItemSelection mode, bool canLevel, Inventory inventory, int releasing = -1) {
         int[] choices = All.Where(p => CanGrant(p, inventory, releasing)).ToArray();
         // Weighted mode needs leveling or a grantable pickup whose category has positive weight.
-        // Essence mode cannot fall back to leveling.
+        // Random mode cannot fall back to leveling.
         return mode == ItemSelection.Weighted
             ? canLevel || choices.Any(p => weightedEssences.Weight(Category(p)) > 0)
-            : choices.Length > 0 || mode != ItemSelection.Essence && canLevel;
+            : choices.Length > 0 || mode != ItemSelection.Random && canLevel;
     }
     internal bool CanScrap(ItemSelection mode, int tier, bool canLevel, Inventory inventory, int releasing = -1) {
         // Tier-preserving modes need a grantable pickup of exactly the scrapped tier.

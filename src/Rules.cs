@@ -81,8 +81,8 @@ namespace ArenaPvP
         public static bool CanRespawn(RespawnRule rule, bool choiceRequired, bool choiceComplete, double now, double readyAt)
         {
             var elapsed = now >= readyAt;
-            // The choice only gates respawn when it is required and the rule isn't Any.
-            if (!choiceRequired || rule == RespawnRule.Any) return elapsed;
+            // The choice only gates respawn when it is required and the rule isn't Timer.
+            if (!choiceRequired || rule == RespawnRule.Timer) return elapsed;
             return choiceComplete && elapsed;
         }
     }

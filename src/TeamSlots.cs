@@ -122,7 +122,7 @@ namespace ArenaPvP
 
         /// <summary>
         /// Command returns a copy of eligible with no tier filter, and a negative source tier
-        /// yields nothing. Weighted returns every distinct tier match. Item draws one and the other
+        /// yields nothing. Weighted returns every distinct tier match. Random draws one and the other
         /// modes draw draftSize, without replacement. Roll must return an index in 0..count - 1.
         /// </summary>
         public static int[] Choices(ItemSelection mode, int[] eligible, int sourceTier,
@@ -134,7 +134,7 @@ namespace ArenaPvP
             foreach (var index in eligible)
                 if (tierOf(index) == sourceTier && distinct.Add(index)) tierMatched.Add(index);
             if (mode == ItemSelection.Weighted) return tierMatched.ToArray();
-            int count = mode == ItemSelection.Item ? 1 : Math.Max(0, draftSize);
+            int count = mode == ItemSelection.Random ? 1 : Math.Max(0, draftSize);
             var chosen = new List<int>();
             while (chosen.Count < count && tierMatched.Count > 0) {
                 int pick = roll(tierMatched.Count);
