@@ -301,4 +301,93 @@ namespace ArenaPvP
             if (rebalance && ArenaMatch.Instance) ArenaMatch.Instance.RefreshTeamAssignments();
         }
     }
+
+    // A living opponent candidate, rebuilt by ArenaBots.Tick.
+    internal sealed class BotTarget
+    {
+        internal ArenaPlayer Player;
+        internal CharacterBody Body;
+    }
+
+    // Picks whom the game's own AI on the same master fights; its navigation and skills do the rest.
+    internal sealed class ArenaBotBrain : MonoBehaviour
+    {
+        internal float NextThink;
+        ArenaPlayer bot;
+        BaseAI ai;
+        CharacterBody current;
+
+        internal void Initialize(ArenaPlayer bot, string bodyName)
+        {
+            this.bot = bot;
+            ai = GetComponent<BaseAI>();
+            if (!ai) Plugin.Warn("Arena bot " + bodyName + " has no native AI to direct.");
+        }
+
+        internal void Think(ArenaMatch match, List<BotTarget> targets, float now)
+        {
+            // Each bot's period differs by up to 20%, so decisions drift apart instead of landing
+            // on the same tick.
+            NextThink = now + match.Rules.BotThinkSeconds * (.9f + .2f * (bot == null ? 0 : bot.BotOrdinal * .618f % 1f));
+            var body = bot == null || bot.BotRemoved || bot.Dead || !bot.Master ? null : bot.Master.GetBody();
+            if (!ai || !body) return;
+            var hill = match.Rules.Mode == ArenaMode.KOTH ? match.Hill.View(match.Rules) : null;
+            if (hill != null && !hill.Ready) hill = null;
+            BotTarget best = null;
+            float bestScore = float.NegativeInfinity;
+            foreach (var target in targets)
+            {
+                if (!target.Body || !match.AreOpponents(bot, target.Player)) continue;
+                var health = target.Body.healthComponent;
+                // The hill zone as ArenaHill counts it: within the radius across, 8 up or down.
+                var offset = hill == null ? Vector3.zero : target.Body.footPosition - hill.To;
+                // A protected target scores negative infinity, so it never beats the start value.
+                float score = BotBuildRules.TargetScore(Vector3.Distance(body.corePosition, target.Body.corePosition),
+                    health && health.fullCombinedHealth > 0 ? health.combinedHealth / health.fullCombinedHealth : 1,
+                    target.Body == current,
+                    hill != null && Mathf.Abs(offset.y) <= 8f && offset.x * offset.x + offset.z * offset.z <= hill.Radius * hill.Radius,
+                    target.Player.ProtectionUntil > match.Clock || target.Player.Burst.Protected(match.Clock));
+                if (score > bestScore) { bestScore = score; best = target; }
+            }
+            current = best == null ? null : best.Body;
+            if (current) ai.currentEnemy.gameObject = current.gameObject;
+            else if (hill != null)
+            {
+                ai.currentEnemy.gameObject = null;
+                ai.SetGoalPosition(hill.To);
+            }
+        }
+    }
+
+    internal static class ArenaBotBuilds
+    {
+        // Describes each available pickup as BotBuildRules scores it; -1 when nothing is offered.
+        internal static int Choose(ArenaPlayer bot, int[] available, ItemSelection selection)
+        {
+            var inventory = bot.Master ? bot.Master.inventory : null;
+            var items = new List<BotBuildItem>();
+            foreach (int pickup in available)
+            {
+                var def = PickupCatalog.GetPickupDef(new PickupIndex(pickup));
+                if (def == null) continue;
+                var item = ItemCatalog.GetItemDef(def.itemIndex);
+                var equipment = EquipmentCatalog.GetEquipmentDef(def.equipmentIndex);
+                if (item)
+                    items.Add(new BotBuildItem
+                    {
+                        Pickup = pickup, Name = item.name,
+                        Owned = inventory ? inventory.GetItemCountPermanent(item.itemIndex) : 0,
+                        Rare = item.tier == ItemTier.Tier3 || item.tier == ItemTier.VoidTier3,
+                        AiAllowed = !item.ContainsTag(ItemTag.AIBlacklist)
+                    });
+                else if (equipment)
+                    items.Add(new BotBuildItem
+                    {
+                        Pickup = pickup, Name = equipment.name, Equipment = true,
+                        Owned = inventory && ArenaEquipment.TryFind(inventory, equipment.equipmentIndex, out _) ? 1 : 0
+                    });
+            }
+            return BotBuildRules.Choose(bot.BotBuild, items.ToArray(), bot.BotRewards, selection == ItemSelection.Command);
+        }
+    }
 }

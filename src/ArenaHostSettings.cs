@@ -146,4 +146,15 @@ namespace ArenaPvP {
             lastRequests.Clear();
         }
     }
+
+    // Deflate, then Base64, so the compressed snapshot rides in an ordinary string message.
+    internal static class SettingsSnapshotCodec {
+        internal static string Encode(string json) {
+            return Convert.ToBase64String(MatchSnapshotCodec.Encode(json));
+        }
+
+        internal static string Decode(string text) {
+            return MatchSnapshotCodec.Decode(Convert.FromBase64String(text));
+        }
+    }
 }

@@ -207,4 +207,36 @@ namespace ArenaPvP {
                 + (Now - started).ToString("0.000") + " s: " + phase + ".");
         }
     }
+
+    internal enum LaunchTraceChange { None, Begin }
+
+    // Remembers the last Arena lobby seen and whether a launch trace is running.
+    internal sealed class LaunchTraceState {
+        private int lobby, state;
+        internal bool Active { get; private set; }
+
+        internal LaunchTraceChange Observe(int lobbyInstanceId, int pregameState, bool networkActive, bool arenaActive) {
+            if (!networkActive || lobbyInstanceId == 0) {
+                // The lobby is gone once the run has started, so only outside a run does its
+                // absence end the trace.
+                if (!arenaActive) Active = false;
+                lobby = state = 0;
+                return LaunchTraceChange.None;
+            }
+            if (lobbyInstanceId == lobby && pregameState == state) return LaunchTraceChange.None;
+            lobby = lobbyInstanceId;
+            state = pregameState;
+            Active = true;
+            return LaunchTraceChange.Begin;
+        }
+
+        internal void Stop() {
+            Active = false;
+        }
+
+        internal bool EnterRun() {
+            if (Active) return false;
+            return Active = true;
+        }
+    }
 }

@@ -360,7 +360,7 @@ namespace ArenaPvP
                 else
                 {
                     Elapsed += Time.fixedDeltaTime;
-                    if (Rules.Mode == ArenaMode.KOTH) Hill.Tick(this, Time.fixedDeltaTime);
+                    if (Rules.Mode == ArenaMode.KOTH) Hill.Tick(this, Time.fixedDeltaTime, true);
                     if (Rules.OnTimer && Elapsed >= NextReward)
                     {
                         // The next reward time is measured from now rather than from the previous

@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using RoR2;
 using RoR2.Items;
 using UnityEngine;
@@ -48,6 +51,22 @@ namespace ArenaPvP {
     }
     public override void Deserialize(NetworkReader reader) {
       Json = MatchSnapshotCodec.Decode(reader.ReadBytesAndSize());
+    }
+  }
+  internal static class MatchSnapshotCodec {
+    // Deflated UTF-8: a full Command-mode view (2048 offered items and the roster) packs well
+    // under the 65535 bytes that WriteBytesFull's 16-bit length allows.
+    internal static byte[] Encode(string json) {
+      var output = new MemoryStream();
+      using (var deflate = new DeflateStream(output, CompressionLevel.Optimal)) {
+        var bytes = Encoding.UTF8.GetBytes(json ?? "");
+        deflate.Write(bytes, 0, bytes.Length);
+      }
+      return output.ToArray();
+    }
+    internal static string Decode(byte[] data) {
+      using (var reader = new StreamReader(new DeflateStream(new MemoryStream(data), CompressionMode.Decompress), Encoding.UTF8))
+        return reader.ReadToEnd();
     }
   }
   internal sealed class ChooseMessage : MessageBase {

@@ -78,4 +78,19 @@ namespace ArenaPvP
 		private static void Prefix(out long __state) => __state = Stopwatch.GetTimestamp();
 		private static Exception Finalizer(long __state, Exception __exception) => Plugin.Active ? ArenaStartupTiming.End("native NetworkSession.BeginRun", __state, __exception) : __exception;
 	}
+
+	internal static class StartupCallbacks
+	{
+		// Times each listener in order; an exception stops the rest and propagates, as the plain
+		// multicast call would.
+		internal static void Invoke(Action<Run> listeners, Run run, Action<Delegate, double> report)
+		{
+			foreach (Action<Run> listener in listeners.GetInvocationList())
+			{
+				long started = Stopwatch.GetTimestamp();
+				listener(run);
+				report(listener, (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency);
+			}
+		}
+	}
 }

@@ -102,8 +102,8 @@ internal sealed class ItemPool {
                 // item it corrupts into has a rule.
                 if (itemLimits.Limit(item.name) >= 0 || transformed && itemLimits.Limit(transformed.name) >= 0) constrainedPickups.Add(p);
             } else {
-                EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(def.equipmentIndex);
-                if (equipment && equipmentLimits.Limit(equipment.name) >= 0) constrainedPickups.Add(p);
+                EquipmentDef equipmentDef = EquipmentCatalog.GetEquipmentDef(def.equipmentIndex);
+                if (equipmentDef && equipmentLimits.Limit(equipmentDef.name) >= 0) constrainedPickups.Add(p);
             }
         }
         return true;

@@ -1,0 +1,145 @@
+// Stand-in for the game's (RoR2) console: [ConCommand] static methods found in the loaded assemblies, run by name.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace RoR2
+{
+    [Flags]
+    public enum ConVarFlags
+    {
+        None = 0,
+        ExecuteOnServer = 1,
+        SenderMustBeServer = 2,
+        Cheat = 4
+    }
+
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    public partial class ConCommandAttribute : Attribute
+    {
+        public string commandName;
+        public ConVarFlags flags;
+        public string helpText = "";
+    }
+
+    public partial struct ConCommandArgs
+    {
+        public List<string> userArgs;
+        public NetworkUser sender;
+        public string commandName;
+
+        public int Count => userArgs?.Count ?? 0;
+        public string this[int index] => userArgs[index];
+        public CharacterMaster senderMaster => sender ? sender.master : null;
+        public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
+
+        public void CheckArgumentCount(int count)
+        {
+            if (Count < count) throw new ConCommandException("At least " + count + " argument(s) required, " + Count + " received.");
+        }
+
+        public string GetArgString(int index)
+        {
+            CheckArgumentCount(index + 1);
+            return userArgs[index];
+        }
+
+        public int GetArgInt(int index) =>
+            int.TryParse(GetArgString(index), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : throw new ConCommandException("Argument " + index + " must be an integer.");
+
+        public float GetArgFloat(int index) =>
+            float.TryParse(GetArgString(index), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : throw new ConCommandException("Argument " + index + " must be a number.");
+
+        public bool GetArgBool(int index) => GetArgString(index) is var text && (text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase));
+    }
+
+    public partial class ConCommandException : Exception
+    {
+        public ConCommandException(string message) : base(message) { }
+    }
+
+    public partial class Console : MonoBehaviour
+    {
+        public static Console instance { get; private set; }
+        private static Dictionary<string, (MethodInfo method, ConCommandAttribute attribute)> commands;
+        private static int scannedAssemblies;
+
+        private void Awake() => instance = this;
+        private void OnDestroy() { if (instance == this) instance = null; }
+
+        public static IEnumerable<string> commandNames { get { Scan(); return commands.Keys; } }
+
+        // Rescans whenever more assemblies have been loaded since the last scan.
+        private static void Scan()
+        {
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            if (commands != null && assemblies.Length == scannedAssemblies) return;
+            scannedAssemblies = assemblies.Length;
+            commands = new Dictionary<string, (MethodInfo, ConCommandAttribute)>(StringComparer.OrdinalIgnoreCase);
+            foreach (var assembly in assemblies)
+            {
+                Type[] types;
+                try { types = assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (var type in types)
+                    foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                        foreach (var attribute in method.GetCustomAttributes<ConCommandAttribute>())
+                            if (!string.IsNullOrEmpty(attribute.commandName)) commands[attribute.commandName] = (method, attribute);
+            }
+        }
+
+        // Runs one command line ("name arg1 \"arg 2\"") for the sender.
+        public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false) => RunCmd(sender, cmd);
+
+        // Runs a console command by name; false when no such command exists. // host control
+        public static bool RunCmd(NetworkUser sender, string line) // host control
+        {
+            var words = Split(line);
+            if (words.Count == 0) return false;
+            Scan();
+            if (!commands.TryGetValue(words[0], out var command))
+            {
+                System.Console.WriteLine("Unknown command \"" + words[0] + "\".");
+                return false;
+            }
+            var args = new ConCommandArgs { commandName = words[0], sender = sender, userArgs = words.Skip(1).ToList() };
+            try { command.method.Invoke(null, new object[] { args }); }
+            catch (TargetInvocationException e) when (e.InnerException is ConCommandException)
+            {
+                System.Console.WriteLine(e.InnerException.Message);
+            }
+            return true;
+        }
+
+        private static List<string> Split(string line)
+        {
+            var words = new List<string>();
+            var current = new System.Text.StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in line ?? "")
+            {
+                if (c == '"') { quoted = !quoted; any = true; continue; }
+                if (char.IsWhiteSpace(c) && !quoted)
+                {
+                    if (any) words.Add(current.ToString());
+                    current.Clear();
+                    any = false;
+                    continue;
+                }
+                current.Append(c);
+                any = true;
+            }
+            if (any) words.Add(current.ToString());
+            return words;
+        }
+
+        [ConCommand(commandName = "help", helpText = "Lists the console commands.")]
+        private static void CCHelp(ConCommandArgs args)
+        {
+            foreach (var name in commandNames.OrderBy(n => n)) System.Console.WriteLine(name + ": " + commands[name].attribute.helpText);
+        }
+    }
+}
