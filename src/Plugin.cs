@@ -46,11 +46,12 @@ namespace ArenaPvP
             ArenaTeams.Register();
             // One class at a time, so a class whose transpiler refuses changed IL only warns.
             harmony = new Harmony("com.alvalor.arenapvp");
+            int applied = 0, failed = 0;
             foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
             {
                 if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
-                try { harmony.CreateClassProcessor(type).Patch(); }
-                catch (Exception error) { Warn("Patch " + type.Name + " was not applied: " + (error.InnerException ?? error).Message); }
+                try { harmony.CreateClassProcessor(type).Patch(); applied++; }
+                catch (Exception error) { failed++; Warn("Patch " + type.Name + " was not applied: " + (error.InnerException ?? error).Message); }
             }
             // Subscribed before ArenaReplay, so a Play Again mode is read before it clears.
             Run.onRunStartGlobal += RunStarted;
@@ -70,7 +71,7 @@ namespace ArenaPvP
             gameObject.AddComponent<ArenaLobbyPanel>();
             gameObject.AddComponent<ArenaAeroltCompatibility>();
             gameObject.AddComponent<ArenaDropInCompatibility>();
-            Log("RiskOfArena loaded.");
+            Log("RiskOfArena loaded: config " + Config.ConfigFilePath + ", difficulty " + (int)ArenaDifficulty + ", " + applied + " patch classes applied" + (failed > 0 ? ", " + failed + " refused" : "") + ", components running.");
         }
 
         private void Update() { ArenaNetwork.EnsureHandlers(); }

@@ -104,9 +104,10 @@ namespace UnityEngine
             return Ancestors(includeInactive).SelectMany(g => g.GetComponents<T>()).FirstOrDefault();
         }
 
+        // Skips objects switched off themselves; an inactive parent above the start does not hide them.
         IEnumerable<GameObject> Walk(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
+            if (!includeInactive && !activeSelf)
                 yield break;
             yield return this;
             foreach (var child in transform.children.ToArray())

@@ -72,11 +72,13 @@ namespace UnityEngine.EventSystems
             return null;
         }
 
-        // A control's captions: its own labels (or, without any, the labels beside it), its placeholder and its name.
+        // A control's captions: its own labels (not those of controls inside it; without any, the labels beside it),
+        // for an input field also the labels beside it and its placeholder, and its name.
         static IEnumerable<string> Captions(Selectable control)
         {
-            var own = control.GetComponentsInChildren<TMP_Text>().Select(t => t.GetParsedText().Trim()).Where(t => t.Length > 0).ToList();
-            if (own.Count == 0 && control.transform.parent)
+            var own = control.GetComponentsInChildren<TMP_Text>().Where(t => t.GetComponentInParent<Selectable>() == control)
+                .Select(t => t.GetParsedText().Trim()).Where(t => t.Length > 0).ToList();
+            if ((own.Count == 0 || control is TMP_InputField) && control.transform.parent)
                 foreach (Transform sibling in control.transform.parent)
                     own.AddRange(sibling.GetComponents<TMP_Text>().Where(t => t.isActiveAndEnabled).Select(t => t.GetParsedText().Trim()));
             foreach (var caption in own)
