@@ -259,6 +259,8 @@ namespace ArenaPvP
 			LastClosedFrame = Time.frameCount;
 			// Destroy is deferred to the end of the frame, so the canvas is hidden at once.
 			if (canvasObject) canvasObject.SetActive(false);
+			// Update stops at once too: the hidden grid has no art to refresh.
+			enabled = false;
 			Destroy(gameObject);
 		}
 

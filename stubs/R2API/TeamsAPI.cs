@@ -26,6 +26,12 @@ namespace R2API
 
         static readonly Dictionary<TeamIndex, TeamBehavior> behaviors = new Dictionary<TeamIndex, TeamBehavior>();
 
+        // A fresh world (EngineLoop.Reset) has no added teams (the catalog drops them too).
+        static TeamsAPI()
+        {
+            UnityEngine.EngineLoop.onReset += behaviors.Clear;
+        }
+
         // Team indexes are sbytes, so the added teams fit between the game's own and sbyte.MaxValue.
         public static int ModdedTeamCountLimit { get { return sbyte.MaxValue - (int)TeamIndex.Count; } }
 

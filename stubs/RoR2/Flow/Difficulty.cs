@@ -43,6 +43,14 @@ namespace RoR2
             new DifficultyDef(3f, "DIFFICULTY_HARD_NAME", null, "DIFFICULTY_HARD_DESCRIPTION", new Color(0.9f, 0.3f, 0.3f), "mn", true),
         };
 
+        private static readonly int builtInCount = defs.Count;
+
+        // A fresh world (EngineLoop.Reset) starts with the game's own difficulties only.
+        static DifficultyCatalog()
+        {
+            EngineLoop.onReset += () => defs.RemoveRange(builtInCount, defs.Count - builtInCount);
+        }
+
         public static int difficultyCount => defs.Count;
 
         public static DifficultyDef GetDifficultyDef(DifficultyIndex index) =>

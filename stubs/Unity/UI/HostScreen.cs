@@ -9,26 +9,39 @@ namespace UnityEngine.EventSystems
 {
     public partial class EventSystem
     {
-        // host control: the visible UI text in hierarchy order, one line per label; labels on buttons are marked.
+        // host control: the visible UI text in hierarchy order, one line per label; labels on buttons are marked; a button
+        // with no text (an icon) shows its hover title.
         public static string ScreenText()
         {
-            var lines = new List<string>();
-            foreach (var label in FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled).OrderBy(Path, StringComparer.Ordinal))
+            var lines = new List<(string path, string line)>();
+            var labelled = new HashSet<Selectable>();
+            foreach (var label in FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled))
             {
                 string text = label.GetParsedText().Trim();
                 if (text.Length == 0)
                     continue;
                 var control = label.GetComponentInParent<Selectable>() ?? Beside(label);
-                string mark = control is TMP_InputField ? "[field] " : !control ? "" : control.IsInteractable() ? "[button] " : "[button, disabled] ";
-                lines.Add(new string(' ', 2 * Math.Min(8, Depth(label.transform))) + mark + text.Replace("\n", " / "));
+                if (control)
+                    labelled.Add(control);
+                lines.Add((Path(label), new string(' ', 2 * Math.Min(8, Depth(label.transform))) + Mark(control) + text.Replace("\n", " / ")));
             }
-            return string.Join("\n", lines);
+            foreach (var icon in FindObjectsOfType<Selectable>().Where(c => c.IsActive() && !labelled.Contains(c) && Hint(c).Length > 0))
+                lines.Add((Path(icon), new string(' ', 2 * Math.Min(8, Depth(icon.transform))) + Mark(icon) + Hint(icon)));
+            return string.Join("\n", lines.OrderBy(l => l.path, StringComparer.Ordinal).Select(l => l.line));
         }
 
-        // host control: clicks the active control whose caption matches text (exact, then a line, then a part); false if none.
+        static string Mark(Selectable control) =>
+            control is TMP_InputField ? "[field] " : !control ? "" : control.IsInteractable() ? "[button] " : "[button, disabled] ";
+
+        // The title a control shows on hover (its tooltip), e.g. an icon button's pickup name.
+        static string Hint(Selectable control) =>
+            control.GetComponent<RoR2.UI.TooltipProvider>() is RoR2.UI.TooltipProvider tip ? (tip.titleText ?? "").Trim() : "";
+
+        // host control: clicks the active control (not an input field) whose caption matches text (exact, then a line,
+        // then a part); false if none matches or it is not interactable.
         public static bool ClickText(string text, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
-            var control = FindControl<Selectable>(text);
+            var control = FindControl<Selectable>(text, c => !(c is TMP_InputField));
             if (!control || !control.IsInteractable())
                 return false;
             Click(control.gameObject, button);
@@ -38,7 +51,7 @@ namespace UnityEngine.EventSystems
         // host control: types into the input field matching text (its name, placeholder or row caption) and ends the edit.
         public static bool TypeText(string field, string text)
         {
-            var input = FindControl<TMP_InputField>(field);
+            var input = FindControl<TMP_InputField>(field, c => true);
             if (!input || !input.IsInteractable())
                 return false;
             var system = current;
@@ -54,10 +67,10 @@ namespace UnityEngine.EventSystems
             return true;
         }
 
-        static T FindControl<T>(string text) where T : Selectable
+        static T FindControl<T>(string text, Func<T, bool> allowed) where T : Selectable
         {
             var wanted = text.Trim();
-            var controls = FindObjectsOfType<T>().Where(c => c.IsActive()).OrderBy(Path, StringComparer.Ordinal).ToArray();
+            var controls = FindObjectsOfType<T>().Where(c => c.IsActive() && allowed(c)).OrderBy(Path, StringComparer.Ordinal).ToArray();
             foreach (var rank in new Func<string, bool>[]
             {
                 c => string.Equals(c, wanted, StringComparison.OrdinalIgnoreCase),
@@ -72,8 +85,8 @@ namespace UnityEngine.EventSystems
             return null;
         }
 
-        // A control's captions: its own labels (not those of controls inside it; without any, the labels beside it),
-        // for an input field also the labels beside it and its placeholder, and its name.
+        // A control's captions: its own labels (not those of controls inside it; without any, the labels beside it, else
+        // its hover title), for an input field also the labels beside it and its placeholder, and its name.
         static IEnumerable<string> Captions(Selectable control)
         {
             var own = control.GetComponentsInChildren<TMP_Text>().Where(t => t.GetComponentInParent<Selectable>() == control)
@@ -83,6 +96,8 @@ namespace UnityEngine.EventSystems
                     own.AddRange(sibling.GetComponents<TMP_Text>().Where(t => t.isActiveAndEnabled).Select(t => t.GetParsedText().Trim()));
             foreach (var caption in own)
                 yield return caption;
+            if (own.Count == 0 && Hint(control).Length > 0)
+                yield return Hint(control);
             if (control is TMP_InputField input && input.placeholder is TMP_Text placeholder)
                 yield return placeholder.GetParsedText().Trim();
             yield return control.name;
