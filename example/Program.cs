@@ -24,6 +24,7 @@ public static class Program
         for (int i = 0; i < args.Length; i++)
             if (args[i].StartsWith("--with-")) optional.Add(args[i].Substring(7));
             else if (args[i] == "--config" && i + 1 < args.Length) File.Copy(args[++i], Guid + ".cfg", true); // start from a given (old-layout) config file
+            else if (ClientPeer.Option(args, ref i)) { } // --listen PORT, --join PORT, --name NAME
             else input = new StreamReader(args[i]);
         Load(optional);
         string line;
@@ -37,6 +38,7 @@ public static class Program
     {
         Commands();
         WorldCommands();
+        ClientPeer.Commands(commands);
         RoR2Application.Boot();
         manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
@@ -47,7 +49,7 @@ public static class Program
                 && (type == typeof(ArenaPvP.Plugin) || optional.Any(o => type.FullName.IndexOf(o, StringComparison.OrdinalIgnoreCase) >= 0)))
                 manager.AddComponent(type);
         RoR2Application.FireOnLoad();
-        RoR2Application.HostLobby();
+        ClientPeer.HostOrJoin();
         EngineLoop.Step(Time.fixedDeltaTime);
     }
 
@@ -90,7 +92,7 @@ public static class Program
             {
                 var body = user.GetCurrentBody();
                 System.Console.WriteLine(user.userName + (body ? " body " + body.name + " health " + Mathf.Round(body.healthComponent.health) + "/" + Mathf.Round(body.healthComponent.fullHealth)
-                    + " team " + body.teamComponent.teamIndex + " level " + body.level : " no body"));
+                    + " team " + (int)body.teamComponent.teamIndex + " level " + body.level : " no body"));
             }
         };
         commands["difficulty"] = a =>

@@ -40,7 +40,7 @@ namespace ArenaPvP
             LanguageAPI.Add("ARENA_PVP_DIED", "{0} died.");
             LanguageAPI.Add("ARENA_PVP_DEFEATED", "{1} defeated {0}.");
             LanguageAPI.Add("ARENA_PVP_BOT_SPAWNED", "{0} joined the arena.");
-            LanguageAPI.Add("ARENA_PVP_SCRAPPER_BLOCKED", "{0} cannot scrap: the scrapper is disabled in this match.");
+            LanguageAPI.Add("ARENA_PVP_SCRAPPER_BLOCKED", "{0} cannot scrap: the Arena scrapper has no reward to give now.");
             LanguageAPI.Add("ARENA_PVP_SCRAPPER_NAME", "Arena Scrapper");
             LanguageAPI.Add("ARENA_PVP_SCRAPPER_CONTEXT", "Scrap for rewards");
             ArenaTeams.Register();

@@ -36,16 +36,11 @@ namespace Aerolt
             UI.AeroltUniverseUI.SetVisible(true);
         }
 
-        // The open key builds the menu if needed, then toggles it.
+        // The open key toggles the menu once it is built (the run start builds it).
         private void Update()
         {
             if (!KeyBinds.TryGetValue(AeroltKeyBind.OpenMenu, out ConfigEntry<KeyboardShortcut> open) || !GetKeyPressed(open)) return;
-            if (!UI.AeroltUniverseUI.IsReady)
-            {
-                UI.AeroltUniverseUI.Bootstrap();
-                UI.AeroltUniverseUI.SetVisible(true);
-            }
-            else UI.AeroltUniverseUI.SetVisible(!UI.AeroltUniverseUI.Visible);
+            if (UI.AeroltUniverseUI.IsReady) UI.AeroltUniverseUI.SetVisible(!UI.AeroltUniverseUI.Visible);
         }
 
         public static bool GetKeyPressed(ConfigEntry<KeyboardShortcut> bind)

@@ -49,6 +49,7 @@ namespace TMPro
     public abstract partial class TMP_Text : MaskableGraphic
     {
         static readonly Regex tags = new Regex("<[^<>]*>");
+        static readonly Regex columns = new Regex("<pos=[^<>]*>");
         string content = "";
 
         public virtual string text
@@ -67,10 +68,10 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get; set; } = true;
 
-        // The text as shown: rich-text tags removed when richText is on.
+        // The text as shown: rich-text tags removed when richText is on; a column start (<pos=…>) shows as a gap.
         public string GetParsedText()
         {
-            return richText ? tags.Replace(content, "") : content;
+            return richText ? tags.Replace(columns.Replace(content, "  "), "") : content;
         }
 
         // Size estimate: characters half as wide as the font size, lines 1.2 font sizes high, wrapped at width.

@@ -44,6 +44,7 @@ namespace RoR2.CharacterAI
         public AISkillDriver selectedSkilldriver;
         private Vector3? goalPosition;
 
+        public Vector3? goal => goalPosition; // host control: where the AI walks while it has no enemy
         public CharacterMaster master { get; private set; }
         public CharacterBody body => master ? master.GetBody() : null;
         public InputBankTest bodyInputBank => body ? body.inputBank : null;

@@ -97,7 +97,7 @@ namespace RoR2
             Body("MageBody", "MAGE_BODY_NAME", 110f, 12f, Skill("FireBolt", attack, 0.5f, 2.2f, 60f), Skill("NovaBomb", attack, 5f, 4f, 40f),
                 Skill("IceWall", attack, 12f, 1f, 20f), Skill("Flamethrower", attack, 10f, 8f, 20f));
             GameObject toolbot = Body("ToolbotBody", "TOOLBOT_BODY_NAME", 200f, 12f, Skill("FireNailgun", attack, 0.2f, 0.7f, 40f),
-                Skill("FireSpear", attack, 2f, 6f, 60f), Skill("ToolbotDash", attack, 6f, 2.5f, 10f), Skill("Swap", attack, 0.5f, 0f, 0f));
+                Skill("FireSpear", attack, 2f, 6f, 60f), Skill("ToolbotDash", attack, 6f, 2.5f, 10f), Skill("Swap", new SerializableEntityStateType(typeof(ToolbotStanceSwap)), 0.5f, 0f, 0f));
             var stance = toolbot.AddComponent<EntityStateMachine>();
             stance.customName = "Stance";
             stance.initialStateType = stance.mainStateType = new SerializableEntityStateType(typeof(ToolbotStanceA));

@@ -168,6 +168,18 @@ namespace EntityStates.Toolbot
     {
         protected override byte equipmentSlot => 1;
     }
+
+    // MUL-T's special: switches the Stance machine to the other stance (and so the other equipment slot).
+    public partial class ToolbotStanceSwap : BaseState
+    {
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var stance = EntityStateMachine.FindByCustomName(gameObject, "Stance");
+            if (stance) stance.SetNextState(stance.state is ToolbotStanceA ? new ToolbotStanceB() : new ToolbotStanceA());
+            outer.SetNextStateToMain();
+        }
+    }
 }
 
 namespace EntityStates.InfiniteTowerSafeWard

@@ -4,12 +4,17 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public partial class VehicleSeat : NetworkBehaviour
+    public partial class VehicleSeat : NetworkBehaviour, IInteractable
     {
         public bool disableInteraction;
         public CharacterBody currentPassengerBody { get; private set; }
         public InputBankTest currentPassengerInputBank => currentPassengerBody ? currentPassengerBody.inputBank : null;
         public bool hasPassenger => currentPassengerBody;
+
+        public string GetContextString(Interactor activator) => "Enter";
+        public Interactability GetInteractability(Interactor activator) =>
+            disableInteraction ? Interactability.Disabled : hasPassenger ? Interactability.ConditionsNotMet : Interactability.Available;
+        public void OnInteractionBegin(Interactor activator) { if (activator) AssignPassenger(activator.gameObject); }
 
         public void AssignPassenger(GameObject bodyObject)
         {
@@ -64,6 +69,20 @@ namespace RoR2
         {
             seat = GetComponent<VehicleSeat>();
             overlapAttack = new OverlapAttack();
+        }
+
+        // host control: the body boards a new vehicle where it stands, as the skill that calls one does; null if it cannot.
+        public static SojournVehicleBase Launch(CharacterBody passenger)
+        {
+            if (!NetworkServer.active || !passenger || passenger.currentVehicle) return null;
+            var go = new GameObject("SojournVehicle", typeof(NetworkIdentity));
+            go.transform.position = passenger.transform.position + Vector3.up;
+            var seat = go.AddComponent<VehicleSeat>();
+            seat.disableInteraction = true;
+            var vehicle = go.AddComponent<SojournVehicleBase>();
+            NetworkServer.Spawn(go);
+            seat.AssignPassenger(passenger.gameObject);
+            return vehicle;
         }
 
         private void FixedUpdate()

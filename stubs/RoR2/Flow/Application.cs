@@ -32,6 +32,7 @@ namespace RoR2
             var go = new GameObject("RoR2Application");
             DontDestroyOnLoad(go);
             go.AddComponent<Console>();
+            go.AddComponent<Networking.NetworkPreloadManager>();
             instance = go.AddComponent<RoR2Application>();
             CommandArtifactManager.Init();
             WorldBuilder.RegisterAssets();
@@ -175,6 +176,13 @@ namespace RoR2
             if (def.cachedName == "moon2") new GameObject("BatteryMissionController").AddComponent<MoonBatteryMissionController>();
             if (def.cachedName == "voidraid") new GameObject("VoidRaidGauntletController").AddComponent<VoidRaidGauntletController>();
             if (!NetworkServer.active) return;
+            if (def.cachedName == "voidstage")
+            {
+                // Placed with the map: a chest, a scrapper and a seat nobody rides.
+                chestCard.DoSpawn(new Vector3(20f, 0f, 0f), Quaternion.identity, null);
+                scrapperCard.DoSpawn(new Vector3(-20f, 0f, 0f), Quaternion.identity, null);
+                new GameObject("Seat", typeof(NetworkIdentity)).AddComponent<VehicleSeat>();
+            }
             var stage = new GameObject("Stage");
             stage.AddComponent<Stage>().sceneDef = def;
             NetworkServer.Spawn(stage);

@@ -86,8 +86,15 @@ namespace RoR2
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 foreach (var type in types)
                     foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                        foreach (var attribute in method.GetCustomAttributes<ConCommandAttribute>())
-                            if (!string.IsNullOrEmpty(attribute.commandName)) commands[attribute.commandName] = (method, attribute);
+                    {
+                        // A method whose attributes cannot be loaded (a test host's own assemblies) is not a command.
+                        try
+                        {
+                            foreach (var attribute in method.GetCustomAttributes<ConCommandAttribute>())
+                                if (!string.IsNullOrEmpty(attribute.commandName)) commands[attribute.commandName] = (method, attribute);
+                        }
+                        catch (TypeLoadException) { }
+                    }
             }
         }
 

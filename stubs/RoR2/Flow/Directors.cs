@@ -127,6 +127,29 @@ namespace RoR2
             return card.DoSpawn(position, Quaternion.Euler(0f, rng.RangeFloat(0f, 360f), 0f), directorSpawnRequest).spawnedInstance;
         }
 
+        // host control: a summon next to the summoner (none: a spawn from the world), asked of the director as summoning
+        // skills and items ask; the minion joins the summoner's team and is owned by its master. The body, or null.
+        public static GameObject Summon(CharacterBody summoner, string masterName)
+        {
+            var prefab = MasterCatalog.FindMasterPrefab(masterName);
+            if (!instance || !prefab) return null;
+            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.name = "csc" + masterName;
+            card.prefab = prefab;
+            var rule = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Approximate, position = summoner ? summoner.footPosition : Vector3.zero, maxDistance = 30f };
+            var request = new DirectorSpawnRequest(card, rule, null) { summonerBodyObject = summoner ? summoner.gameObject : null };
+            if (summoner && summoner.master)
+            {
+                request.teamIndexOverride = summoner.teamComponent ? summoner.teamComponent.teamIndex : TeamIndex.None;
+                request.onSpawnedServer = result =>
+                {
+                    var minion = result.spawnedInstance ? result.spawnedInstance.GetComponent<CharacterBody>() : null;
+                    if (minion && minion.master && minion.master.minionOwnership) minion.master.minionOwnership.SetOwner(summoner.master);
+                };
+            }
+            return instance.TrySpawnObject(request);
+        }
+
         private static bool InRange(NodeGraph graph, NodeGraph.NodeIndex node, DirectorPlacementRule rule)
         {
             if (rule.placementMode != DirectorPlacementRule.PlacementMode.Approximate) return true;

@@ -27,6 +27,22 @@ namespace RoR2
             alive = false;
             Destroy(transform.root.gameObject);
         }
+
+        // host control: a pickup of the named kind (MoneyPickup, HealthPickup, ...) dropped at a body for the body's team,
+        // as kills and items drop them (antlers are owned by the body); null for an unknown kind.
+        public static GameObject Drop(string kind, CharacterBody dropper)
+        {
+            var type = typeof(MinorPickup).Assembly.GetType("RoR2." + kind, false, true);
+            if (type == null || !typeof(MinorPickup).IsAssignableFrom(type) || type.IsAbstract || !dropper) return null;
+            var go = new GameObject(type.Name, typeof(NetworkIdentity));
+            go.transform.position = dropper.transform.position + Vector3.up;
+            var filter = go.AddComponent<TeamFilter>();
+            filter.teamIndex = dropper.teamComponent ? dropper.teamComponent.teamIndex : TeamIndex.None;
+            go.AddComponent<GravitatePickup>().teamFilter = filter;
+            if (go.AddComponent(type) is ElusiveAntlersPickup antlers) antlers.ownerBody = dropper;
+            if (NetworkServer.active) NetworkServer.Spawn(go);
+            return go;
+        }
     }
 
     public partial class MoneyPickup : MinorPickup

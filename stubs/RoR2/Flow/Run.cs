@@ -33,6 +33,9 @@ namespace RoR2
         public bool isGameOverServer => gameOverAt >= 0f;
         public virtual bool spawnWithPod => true;
 
+        // The run is the current one from the moment it exists (its rules are already set), before it starts.
+        private void Awake() => instance = this;
+
         public virtual ulong GenerateSeedForNewRun()
         {
             lock (seedSource) return (ulong)seedSource.Next() << 32 | (uint)seedSource.Next();
@@ -40,7 +43,7 @@ namespace RoR2
 
         public bool IsExpansionEnabled(ExpansionDef expansion) => !expansion || ruleBook.IsChoiceActive(expansion.enabledChoice);
 
-        // Player masters, available content and the run-start listeners; then the first stage.
+        // Player masters, available content and the first stage's pick; the run-start listeners; then the first stage.
         public void Start()
         {
             instance = this;
@@ -49,10 +52,12 @@ namespace RoR2
             stageRng = new Xoroshiro128Plus(runRNG.nextUlong);
             BuildAvailableContent();
             if (NetworkServer.active)
+            {
                 foreach (var user in NetworkUser.readOnlyInstancesList.ToArray()) SetupUserCharacterMaster(user);
+                PickNextStageScene();
+            }
             onRunStartGlobal?.Invoke(this);
             if (!NetworkServer.active) return;
-            PickNextStageScene();
             AdvanceStage(nextStageScene);
         }
 
@@ -216,11 +221,11 @@ namespace RoR2
             return run;
         }
 
-        // Server: ends the run and goes back to the lobby.
+        // Server: ends the run (gone before the lobby scene replaces the stage) and goes back to the lobby.
         public void EndRun()
         {
             if (!NetworkServer.active) return;
-            if (Run.instance) Destroy(Run.instance.gameObject);
+            if (Run.instance) DestroyImmediate(Run.instance.gameObject);
             SceneCatalog.ChangeScene("lobby");
         }
     }

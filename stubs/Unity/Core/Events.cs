@@ -11,7 +11,8 @@ namespace UnityEngine.Events
 
     public abstract partial class UnityEventBase
     {
-        internal readonly List<Delegate> listeners = new List<Delegate>();
+        // Not readonly: an instantiated copy gets its own list, so its listeners stay apart from the original's.
+        internal List<Delegate> listeners = new List<Delegate>();
 
         public void RemoveAllListeners()
         {

@@ -61,6 +61,25 @@ namespace UnityEngine
             return Math.Min(start.y, end.y) <= 0f && Math.Max(start.y, end.y) >= 0f;
         }
 
+        // host control: the toucher's collider (added if it has none) overlaps target: OnTriggerEnter, then OnTriggerStay,
+        // sent to the active behaviours of target and its children that declare them, as the physics step reports it.
+        public static void Touch(GameObject target, Component toucher)
+        {
+            if (!target || !toucher) return;
+            var collider = toucher.GetComponent<Collider>();
+            if (!collider) collider = toucher.gameObject.AddComponent<Collider>();
+            foreach (var message in new[] { "OnTriggerEnter", "OnTriggerStay" })
+                foreach (var behaviour in target.GetComponentsInChildren<MonoBehaviour>())
+                    for (var type = behaviour.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+                    {
+                        var method = type.GetMethod(message, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                            | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly, null, new[] { typeof(Collider) }, null);
+                        if (method == null) continue;
+                        if (behaviour && behaviour.isActiveAndEnabled) method.Invoke(behaviour, new object[] { collider });
+                        break;
+                    }
+        }
+
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Math.Min(start.y, end.y) - radius <= 0f;
