@@ -77,5 +77,26 @@ namespace ArenaPvP.Tests
             master.inventory.GiveItem(ItemCatalog.FindItemIndex("Bear"), 5);
             Assert.Equal(syringe, ArenaBotBuilds.Choose(bot, new[] { syringe, bear }, ItemSelection.Draft));
         }
+    
+
+        [Fact]
+        public void BotBrainPassesOverTeamMatesAndProtectedOpponents()
+        {
+            ExampleHost.Start();
+            ExampleHost.Run("join Alice", "join Bob", "set 02 FFA/Starting survivor bots = 1", "set 03 Teams/Starting survivor bots = 1",
+                "set 02 FFA/Warmup seconds = 0", "set 03 Teams/Warmup seconds = 0", "difficulty Arena", "launch", "wait 4");
+            string bot = "#" + ArenaMatch.Instance.Bots.Single().Master.netId.Value;
+            // Bob stands beside the bot; while a one-shot guard protects him, the bot goes for Alice.
+            ExampleHost.Run("goto Alice 60 0 0", "goto Bob 3 0 0", "goto " + bot + " 0 0 0", "wait 1");
+            Assert.Contains(bot + " targets Bob", ExampleHost.Run("ai"));
+            Assert.Contains(bot + " targets Alice", ExampleHost.Run("damage Alice Bob 1000", "wait 0.6", "ai"));
+            // In Teams the team-mate beside the bot is passed over for the opponent far away.
+            ExampleHost.Run("endrun", "set Default Arena mode = Teams", "difficulty Arena", "launch", "wait 4");
+            var match = ArenaMatch.Instance;
+            var self = match.Bots.Single();
+            string mate = match.Players.Values.Single(p => p.Side == self.Side).Name, foe = match.Players.Values.Single(p => p.Side != self.Side).Name;
+            bot = "#" + self.Master.netId.Value;
+            Assert.Contains(bot + " targets " + foe, ExampleHost.Run("goto " + foe + " 60 0 0", "goto " + mate + " 3 0 0", "goto " + bot + " 0 0 0", "wait 1", "ai"));
+        }
     }
 }
