@@ -71,7 +71,7 @@ namespace ArenaPvP
             gameObject.AddComponent<ArenaLobbyPanel>();
             gameObject.AddComponent<ArenaAeroltCompatibility>();
             gameObject.AddComponent<ArenaDropInCompatibility>();
-            Log("RiskOfArena loaded: config " + Config.ConfigFilePath + ", difficulty " + (int)ArenaDifficulty + ", " + applied + " patch classes applied" + (failed > 0 ? ", " + failed + " refused" : "") + ", components running.");
+            Log("RiskOfArena loaded: config " + Config.ConfigFilePath + ", Arena difficulty " + (int)ArenaDifficulty + " and strings registered, " + applied + " patch classes applied" + (failed > 0 ? ", " + failed + " refused" : "") + ", components running.");
         }
 
         private void Update() { ArenaNetwork.EnsureHandlers(); }
