@@ -79,7 +79,7 @@ public static class ClientPeer
         process = Process.Start(start);
         var lines = output;
         process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null && !lines.IsAddingCompleted) lines.Add(e.Data); };
+        process.ErrorDataReceived += (_, e) => { try { if (e.Data != null) lines.Add(e.Data); } catch (InvalidOperationException) { } };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit -= Exit;

@@ -33,7 +33,7 @@ public static class Program
         return 0;
     }
 
-    // The mod loader's part: the manager object, the plug-ins on it, then the game's load event and a hosted lobby.
+    // The mod loader's part: the manager object, the plug-ins on it, then the game's load event and a hosted (or joined) lobby.
     public static void Load(IEnumerable<string> optional)
     {
         Commands();

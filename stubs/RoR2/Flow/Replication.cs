@@ -50,7 +50,7 @@ namespace RoR2
     internal static class Replication
     {
         internal const short DestroyId = 1, ObjectId = 3, AddPlayerId = 37, SceneId = 39;
-        private const byte User = 1, Lobby = 2, RunKind = 3, Master = 4;
+        private const byte User = 1, Lobby = 2, RunKind = 3, Master = 4, StageKind = 5;
         internal static ReplicationServer server;
         private static readonly Dictionary<NetworkConnection, (string scene, Dictionary<uint, byte[]> objects)> sent =
             new Dictionary<NetworkConnection, (string, Dictionary<uint, byte[]>)>();
@@ -155,20 +155,21 @@ namespace RoR2
                         writer.Write(master.inventory.GetItemCountTotal(item));
                     }
                 }
+                else if (identity.GetComponent<Stage>() is Stage stage && stage)
+                {
+                    kind = StageKind;
+                    writer.Write(stage.sceneDef ? stage.sceneDef.cachedName : "");
+                }
                 if (kind != 0) states.Add(new ObjectMessage { kind = kind, netId = identity.netId.Value, state = writer.ToArray() });
             }
             return states.OrderBy(s => s.kind).ThenBy(s => s.netId).ToList();
         }
 
-        // Client: the host changed scene; load it, give local players their camera on a stage, and report ready.
+        // Client: the host changed scene; load it and report ready.
         internal static void OnScene(NetworkMessage message)
         {
             string scene = message.ReadMessage<NameMessage>().name;
             SceneCatalog.ChangeScene(scene);
-            var def = SceneCatalog.GetSceneDefFromSceneName(scene);
-            if (def && def.sceneType == SceneType.Stage)
-                foreach (var user in LocalUserManager.readOnlyLocalUsersList)
-                    if (!user.cameraRigController) CameraRigController.Create(user);
             ClientScene.Ready(message.conn);
         }
 
@@ -187,10 +188,10 @@ namespace RoR2
             bool created = !go;
             if (created)
             {
-                go = new GameObject(m.kind == User ? "NetworkUser" : m.kind == Lobby ? "PreGameController" : "Replica");
+                go = new GameObject(m.kind == User ? "NetworkUser" : m.kind == Lobby ? "PreGameController" : m.kind == StageKind ? "Stage" : "Replica");
                 go.SetActive(false);
                 NetworkServer.RegisterRemote(go.AddComponent<NetworkIdentity>(), m.netId);
-                if (m.kind != Lobby) Object.DontDestroyOnLoad(go);
+                if (m.kind != Lobby && m.kind != StageKind) Object.DontDestroyOnLoad(go);
             }
             if (m.kind == User)
             {
@@ -245,7 +246,14 @@ namespace RoR2
                     else if (change < 0) inventory.RemoveItemPermanent(item, -change);
                 }
             }
-            if (created) go.SetActive(true);
+            else if (m.kind == StageKind)
+            {
+                var stage = created ? go.AddComponent<Stage>() : go.GetComponent<Stage>();
+                stage.sceneDef = SceneCatalog.GetSceneDefFromSceneName(r.ReadString());
+            }
+            if (!created) return;
+            go.SetActive(true);
+            SocketTransport.HoldRestUntilNextFrame();
         }
     }
 

@@ -71,21 +71,23 @@ namespace UnityEngine.Networking
             }
         }
 
-        /// <summary>Main thread: hands every complete frame that has arrived to the handlers; a closed socket disconnects.</summary>
+        /// <summary>Main thread: hands the complete frames that have arrived to the handlers, one by one, until a handler
+        /// holds the rest for the next frame; a closed socket disconnects once all is handled.</summary>
         internal void Pump()
         {
             bool wasClosed = closed;
             while (inbox.TryDequeue(out var chunk)) pending = pending.Concat(chunk).ToArray();
-            int complete = 0;
-            while (pending.Length - complete >= 4 && complete + 4 + (pending[complete] | pending[complete + 1] << 8) <= pending.Length)
-                complete += 4 + (pending[complete] | pending[complete + 1] << 8);
-            if (complete > 0)
+            int used = 0;
+            SocketTransport.holding = false;
+            while (!SocketTransport.holding && pending.Length - used >= 4)
             {
-                var frames = pending;
-                pending = pending.Skip(complete).ToArray();
-                TransportReceive(frames, complete);
+                int size = 4 + (pending[used] | pending[used + 1] << 8);
+                if (used + size > pending.Length) break;
+                TransportReceive(pending.Skip(used).Take(size).ToArray(), size);
+                used += size;
             }
-            if (wasClosed && inbox.IsEmpty) Disconnect();
+            pending = pending.Skip(used).ToArray();
+            if (wasClosed && inbox.IsEmpty && !SocketTransport.holding) Disconnect();
         }
 
         /// <summary>Waits until at least count bytes have arrived; false on timeout or a closed socket. // host control</summary>
@@ -116,6 +118,7 @@ namespace UnityEngine.Networking
     public static partial class SocketTransport
     {
         internal static readonly List<SocketConnection> open = new List<SocketConnection>();
+        internal static bool holding;
         private static TcpListener listener;
         private static GameObject pump;
         private static int nextConnectionId = 1000;
@@ -155,6 +158,9 @@ namespace UnityEngine.Networking
                 Thread.Sleep(5);
             }
         }
+
+        /// <summary>A handler keeps the messages after the current one for the next frame (so an object it spawned starts first).</summary>
+        public static void HoldRestUntilNextFrame() => holding = true;
 
         private static void AcceptPending()
         {
