@@ -98,6 +98,7 @@ public static class Program
         commands["difficulty"] = a =>
         {
             string name = Rest(a);
+            if (!PreGameController.instance) { System.Console.WriteLine("no lobby: a run is on"); return; }
             for (int i = 0; i < DifficultyCatalog.difficultyCount; i++)
             {
                 var def = DifficultyCatalog.GetDifficultyDef((DifficultyIndex)i);

@@ -26,8 +26,18 @@ namespace RoR2
         public int NetworkpregameStateInternal { get; private set; }
         public PregameState pregameState => (PregameState)NetworkpregameStateInternal;
         private float launchAt;
+        // The host's choices carry over to the next lobby of the session, as the game keeps them.
+        private static RuleBook kept;
 
-        private void Awake() => instance = this;
+        private void Awake()
+        {
+            instance = this;
+            if (kept != null) ruleBook.Copy(kept);
+            EngineLoop.onReset -= Forget;
+            EngineLoop.onReset += Forget;
+        }
+
+        private static void Forget() => kept = null;
         private void OnDestroy() { if (instance == this) instance = null; }
 
         public bool IsCharacterSwitchingCurrentlyAllowed() => pregameState == PregameState.Idle;
@@ -51,7 +61,9 @@ namespace RoR2
         // Server: sets one rule of the lobby's rule book.
         public void ApplyChoice(RuleChoiceDef choice)
         {
-            if (NetworkServer.active && IsCharacterSwitchingCurrentlyAllowed()) ruleBook.ApplyChoice(choice);
+            if (!NetworkServer.active || !IsCharacterSwitchingCurrentlyAllowed()) return;
+            ruleBook.ApplyChoice(choice);
+            (kept = kept ?? new RuleBook()).Copy(ruleBook);
         }
 
         // Picks the lobby's difficulty. // host control
