@@ -11,14 +11,20 @@ namespace RoR2.UI
         public GameObject mainContainer;
         public ScoreboardController scoreboardPanel;
 
+        // A screen root: a rect transform, a canvas and the provider of the player's event system.
+        internal static void MakeCanvas(GameObject root)
+        {
+            if (!(root.transform is RectTransform))
+                root.AddComponent(typeof(RectTransform));
+            if (!root.GetComponent<Canvas>())
+                root.AddComponent<Canvas>();
+            if (!root.GetComponent<MPEventSystemProvider>())
+                root.AddComponent<MPEventSystemProvider>();
+        }
+
         void Awake()
         {
-            if (!(transform is RectTransform))
-                gameObject.AddComponent(typeof(RectTransform));
-            if (!GetComponent<Canvas>())
-                gameObject.AddComponent<Canvas>();
-            if (!GetComponent<MPEventSystemProvider>())
-                gameObject.AddComponent<MPEventSystemProvider>();
+            MakeCanvas(gameObject);
             mainContainer = Child("MainContainer", transform);
             var bar = Child("RightInfoBar", mainContainer.transform, typeof(VerticalLayoutGroup));
             var objectives = Child("ObjectivePanel", bar.transform, typeof(ObjectivePanelController));

@@ -13,12 +13,7 @@ namespace RoR2.UI
     {
         void Awake()
         {
-            if (!(transform is RectTransform))
-                gameObject.AddComponent(typeof(RectTransform));
-            if (!GetComponent<Canvas>())
-                gameObject.AddComponent<Canvas>();
-            if (!GetComponent<MPEventSystemProvider>())
-                gameObject.AddComponent<MPEventSystemProvider>();
+            HUD.MakeCanvas(gameObject);
             HUD.Child("RuleBookViewer", transform, typeof(VerticalLayoutGroup), typeof(RuleBookViewer));
         }
     }
