@@ -82,7 +82,7 @@ public static class Program
         commands["help"] = _ => System.Console.WriteLine(string.Join(" | ", new[] {
             "join NAME", "client NAME", "leave NAME", "players", "difficulty NAME", "launch", "endrun", "wait SECONDS", "frames N",
             "rule CHOICE", "key KEY", "hold KEY on|off", "click TEXT", "click ROW > TEXT", "rclick TEXT", "type FIELD = TEXT", "slide ROW = VALUE", "screen", "options", "set NAME = VALUE", "press NAME",
-            "damage ATTACKER VICTIM AMOUNT", "kill ATTACKER VICTIM", "respawn NAME", "void NAME", "where NAME", "goto NAME X Y Z|PLAYER|WORLD-LABEL", "cmd LINE", "quit" }));
+            "damage ATTACKER VICTIM AMOUNT", "kill ATTACKER VICTIM", "respawn NAME", "void NAME", "where NAME", "goto NAME X Y Z|PLAYER|WORLD-LABEL", "quit" }));
         commands["join"] = a => { NetworkUser.CreateLocalPlayer(Rest(a)); Frames(.1f); };
         commands["client"] = a => { NetworkUser.CreateClientPlayer(Rest(a)); Frames(.1f); };
         commands["leave"] = a => { User(Rest(a)).Leave(); Frames(.1f); };
@@ -168,12 +168,6 @@ public static class Program
         commands["void"] = a => { Body(Rest(a)).healthComponent.Suicide(null, null, DamageType.OutOfBounds); Frames(.1f); };
         commands["where"] = a => System.Console.WriteLine(Rest(a) + " at " + Body(Rest(a)).footPosition);
         commands["goto"] = a => { Body(a[0]).transform.position = Spot(Rest(a, 1)); Frames(.1f); };
-        commands["cmd"] = a =>
-        {
-            var host = NetworkUser.readOnlyInstancesList.FirstOrDefault(u => u.localUser != null);
-            if (!RoR2.Console.RunCmd(host, Rest(a))) System.Console.WriteLine("no such console command");
-            Frames(.1f);
-        };
     }
 
     // "X Y Z", where a player stands, or the ground under a label shown in the world (e.g. VOID FOCUS).

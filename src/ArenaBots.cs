@@ -9,6 +9,7 @@ using RoR2.Networking;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -299,6 +300,83 @@ namespace ArenaPvP
             // During a cycle transaction the caller supplies the final active assignments immediately
             // afterward.
             if (rebalance && ArenaMatch.Instance) ArenaMatch.Instance.RefreshTeamAssignments();
+        }
+    }
+
+    // The host's bot controls under Esc > Arena bots: an entry in the game's pause menu opens a small
+    // panel with the selected survivor (a click cycles it), Add bot, Remove bot and the last Status line.
+    internal sealed class ArenaBotMenu : MonoBehaviour
+    {
+        PauseScreenController screen;
+        GameObject panel;
+        TMP_Text survivor, status;
+
+        void Update()
+        {
+            // The bot methods are the server's, so only the host of an Arena run gets the entry.
+            var open = NetworkServer.active && Plugin.Active && ArenaBots.Instance
+                ? PauseScreenController.instancesList.FirstOrDefault(p => p && p.mainPanel) : null;
+            if (open != screen)
+            {
+                screen = open;
+                if (screen) Button(screen.mainPanel, "Arena bots", () => { if (!panel) Open(); });
+            }
+            // The panel sits under the pause screen, so closing the pause menu closes it too.
+            if (!panel || !ArenaBots.Instance) return;
+            survivor.text = ArenaBots.Instance.SelectionName;
+            status.text = ArenaBots.Instance.Status;
+        }
+
+        void Open()
+        {
+            panel = new GameObject("Arena bots panel", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
+            panel.transform.SetParent(screen.transform, false);
+            var rect = (RectTransform)panel.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(.5f, .5f);
+            rect.anchoredPosition = new Vector2(340, 0);
+            rect.sizeDelta = new Vector2(420, 340);
+            panel.GetComponent<Image>().color = new Color(.035f, .035f, .055f, .92f);
+            ArenaStyle.Border(panel, new Color(.55f, .55f, .6f, .65f));
+            var layout = panel.GetComponent<VerticalLayoutGroup>();
+            layout.padding = new RectOffset(12, 12, 12, 12);
+            layout.spacing = 6;
+            layout.childForceExpandHeight = false;
+            ArenaStyle.Label(panel.transform, "Arena bots title", Font, 24, TextAlignmentOptions.Center).text = "Arena bots";
+            survivor = Button(panel.transform, "Survivor", () => ArenaBots.Instance.NextSurvivor());
+            Button(panel.transform, "Add bot", () => ArenaBots.Instance.Add());
+            Button(panel.transform, "Remove bot", () => ArenaBots.Instance.Remove());
+            status = ArenaStyle.Label(panel.transform, "Status", Font, 17, TextAlignmentOptions.Center);
+            Button(panel.transform, "Back", () => Destroy(panel));
+        }
+
+        // The pause menu's own font, else the default one.
+        TMP_FontAsset Font
+        {
+            get
+            {
+                var label = screen.mainPanel.GetComponentInChildren<TMP_Text>(true);
+                return label ? label.font : TMP_Settings.defaultFontAsset;
+            }
+        }
+
+        // A button in the look of the Arena lobby's Map Vote, tinted like the pause menu's own buttons.
+        TMP_Text Button(Transform parent, string text, UnityAction click)
+        {
+            var go = new GameObject(text, typeof(RectTransform), typeof(Image), typeof(LayoutElement));
+            go.transform.SetParent(parent, false);
+            go.GetComponent<LayoutElement>().preferredHeight = 49;
+            var image = go.GetComponent<Image>();
+            image.color = new Color(.15f, .17f, .22f, .5f);
+            ArenaStyle.Border(go, new Color(1, 1, 1, .8f));
+            var button = go.AddComponent<MPButton>();
+            button.targetGraphic = image;
+            var native = screen.mainPanel.GetComponentInChildren<MPButton>(true);
+            if (native) button.colors = native.colors;
+            button.onClick.AddListener(click);
+            var label = ArenaStyle.Label(go.transform, text + " label", Font, 23, TextAlignmentOptions.Center);
+            ArenaStyle.Fill(label.rectTransform);
+            label.text = text;
+            return label;
         }
     }
 

@@ -65,6 +65,7 @@ namespace ArenaPvP
             gameObject.AddComponent<ArenaLoading>();
             gameObject.AddComponent<ArenaReplay>();
             gameObject.AddComponent<ArenaBots>();
+            gameObject.AddComponent<ArenaBotMenu>();
             gameObject.AddComponent<ArenaTeams>();
             gameObject.AddComponent<ArenaScrapper>();
             gameObject.AddComponent<ArenaIndicatorAssets>();
@@ -113,14 +114,5 @@ namespace ArenaPvP
         {
             if (Active && NetworkServer.active && ArenaMatch.Instance) ArenaMatch.Instance.BodySpawned(body);
         }
-
-        [ConCommand(commandName = "arena_bot_add", flags = ConVarFlags.SenderMustBeServer, helpText = "Adds an Arena bot of the selected survivor.")]
-        private static void AddBot(ConCommandArgs args) { if (ArenaBots.Instance) { ArenaBots.Instance.Add(); Log(ArenaBots.Instance.Status); } }
-
-        [ConCommand(commandName = "arena_bot_remove", flags = ConVarFlags.SenderMustBeServer, helpText = "Removes the newest Arena bot.")]
-        private static void RemoveBot(ConCommandArgs args) { if (ArenaBots.Instance) { ArenaBots.Instance.Remove(); Log(ArenaBots.Instance.Status); } }
-
-        [ConCommand(commandName = "arena_bot_survivor", flags = ConVarFlags.SenderMustBeServer, helpText = "Cycles the survivor that new Arena bots use.")]
-        private static void NextBotSurvivor(ConCommandArgs args) { if (ArenaBots.Instance) { ArenaBots.Instance.NextSurvivor(); Log(ArenaBots.Instance.SelectionName); } }
     }
 }

@@ -74,6 +74,11 @@ namespace ArenaPvP.Tests
                 output = ExampleHost.Run("client: click Play Again", "click Play Again", "wait 1", "client: wait 1", "client: screen");
                 Assert.Contains("Arena run initialized", Client(output));
                 Assert.Contains("LEADERBOARD · K / D / 1. Alice  0 / 0 / 2. Carol  0 / 0", Client(output));
+
+                // J18: the bot controls are the host's; the client's pause menu (Esc, after the first closes its reward picker) has none.
+                output = Client(ExampleHost.Run("client: key Escape", "client: key Escape", "client: screen"));
+                Assert.Contains("[button] Resume", output);
+                Assert.DoesNotContain("Arena bots", output);
             }
             finally
             {

@@ -25,9 +25,8 @@ namespace ArenaPvP.Tests
         [Fact]
         public void J18_BotsSpawnFromTheSettingTargetPlayersOrTheHillBuildAndShowOnTheBoard()
         {
-            // Adding a bot in the lobby does nothing: there is no Arena match yet.
             string log = Arena("Alice", "set Default Arena mode = KOTH", "set 04 KOTH/Starting survivor bots = 1",
-                "set 04 KOTH/Anti-one-shot protection = false", "cmd arena_bot_add", "launch", "wait 1");
+                "set 04 KOTH/Anti-one-shot protection = false", "launch", "wait 1");
             Assert.Contains("[Chat] Bot 1 - Commando joined the arena.", log);
             var bot = Assert.Single(Match.Bots);
             Assert.Equal(3, bot.Master.inventory.itemAcquisitionOrder.Count);
@@ -35,10 +34,11 @@ namespace ArenaPvP.Tests
             // With its only opponent dead, the bot heads for the hill.
             Assert.Contains("heads for " + Match.Hill.View(Match.Rules).To, ExampleHost.Run("kill Alice Alice", "wait 1", "ai"));
             Assert.Contains("Bot 1 - Commando", ExampleHost.Run("respawn Alice", "hold Tab on", "screen", "hold Tab off"));
-            // The host cycles the survivor, adds one and removes both; a third removal finds none.
-            log = ExampleHost.Run("cmd arena_bot_survivor", "cmd arena_bot_add");
+            // Esc (the first closes the reward picker) > Arena bots: the host cycles the survivor, adds one and removes both;
+            // a third removal finds none.
+            log = ExampleHost.Run("key Escape", "key Escape", "click Arena bots", "click Commando", "click Add bot", "screen");
             Assert.Contains("Spawned Bot 2 - Captain", log);
-            Assert.Contains("No bots to remove.", ExampleHost.Run("cmd arena_bot_remove", "cmd arena_bot_remove", "cmd arena_bot_remove"));
+            Assert.Contains("No bots to remove.", ExampleHost.Run("click Remove bot", "click Remove bot", "click Remove bot", "screen"));
             Assert.All(Match.Bots, b => Assert.True(b.BotRemoved));
         }
 

@@ -31,8 +31,8 @@ namespace RoR2
             if (instance) return;
             var go = new GameObject("RoR2Application");
             DontDestroyOnLoad(go);
-            go.AddComponent<Console>();
             go.AddComponent<Networking.NetworkPreloadManager>();
+            go.AddComponent<UI.PauseManager>();
             instance = go.AddComponent<RoR2Application>();
             CommandArtifactManager.Init();
             WorldBuilder.RegisterAssets();

@@ -1,7 +1,10 @@
-// Stand-in for the game's HUD (RoR2.UI.HUD) with its right info bar, objective panel and hold-Tab scoreboard; plus PauseScreenController.
+// Stand-in for the game's HUD (RoR2.UI.HUD) with its right info bar, objective panel and hold-Tab scoreboard; plus the
+// pause screen (PauseScreenController) that Esc opens during a run.
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UI;
 
 namespace RoR2.UI
@@ -65,10 +68,54 @@ namespace RoR2.UI
     {
     }
 
+    // Esc during a run opens the pause screen, unless a menu holding the cursor takes that Esc (this runs before the
+    // other Updates, while such a menu is still open); Esc again closes it.
+    [DefaultExecutionOrder(-1000)]
+    public partial class PauseManager : MonoBehaviour
+    {
+        void Update()
+        {
+            if (!Input.GetKeyDown(KeyCode.Escape)) return;
+            var open = PauseScreenController.instancesList.FirstOrDefault();
+            var user = LocalUserManager.GetFirstLocalUser();
+            if (open) Destroy(open.gameObject);
+            else if (Run.instance && user != null && user.eventSystem && user.eventSystem.cursorOpenerCount == 0)
+                PauseScreenController.Create();
+        }
+    }
+
     public partial class PauseScreenController : MonoBehaviour
     {
         public static readonly List<PauseScreenController> instancesList = new List<PauseScreenController>();
         public RectTransform mainPanel;
+
+        // The pause screen with the game's own entries in its main panel; Quit to menu ends the run on the host (the
+        // stand-in's menu is the lobby) and leaves the session on a client.
+        internal static void Create()
+        {
+            var root = new GameObject("PauseScreen");
+            HUD.MakeCanvas(root);
+            var screen = root.AddComponent<PauseScreenController>();
+            screen.mainPanel = (RectTransform)HUD.Child("MainPanel", root.transform, typeof(VerticalLayoutGroup)).transform;
+            Entry(screen.mainPanel, "Resume", () => Destroy(root));
+            Entry(screen.mainPanel, "Quit to menu", () =>
+            {
+                if (NetworkServer.active) NetworkSession.instance.EndRun();
+                else foreach (var client in NetworkClient.allClients.ToArray()) client.Disconnect();
+                Destroy(root);
+            });
+        }
+
+        static void Entry(Transform panel, string text, UnityEngine.Events.UnityAction click)
+        {
+            var go = HUD.Child(text, panel, typeof(Image));
+            var button = go.AddComponent<MPButton>();
+            button.targetGraphic = go.GetComponent<Image>();
+            button.onClick.AddListener(click);
+            var label = HUD.Child("Label", go.transform, typeof(HGTextMeshProUGUI)).GetComponent<HGTextMeshProUGUI>();
+            label.font = HGTextMeshProUGUI.defaultLanguageFont;
+            label.text = text;
+        }
 
         void OnEnable()
         {
