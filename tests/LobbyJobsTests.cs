@@ -105,8 +105,10 @@ namespace ArenaPvP.Tests
         public void J5_BanPickerBansLimitsFiltersAndApplies()
         {
             ExampleHost.Start();
-            string output = ExampleHost.Run("join Alice", "press 02 FFA/Item blacklist", "type Search items = syringe", "rclick Crowbar", "click Syringe",
+            string output = ExampleHost.Run("join Alice", "press 02 FFA/Item blacklist", "screen", "click Next", "click Shiny Pearl",
+                "type Search items = syringe", "rclick Crowbar", "click Syringe",
                 "type Search items = ", "rclick Crowbar", "rclick Crowbar", "click Level Bonus", "click All rarities", "click Show all", "screen");
+            Assert.Contains("Page 1 / 2 - 76 pickups", output);
             Assert.Contains("no such button", output); // Crowbar is filtered out by the search
             Assert.Contains("[button] White", output);
             Assert.Contains("[button] Bans / limits", output);
@@ -117,6 +119,7 @@ namespace ArenaPvP.Tests
             Assert.Contains("Syringe", banned.Split(','));
             Assert.Contains("Crowbar=2", banned.Split(','));
             Assert.Contains("LevelBonus", banned.Split(',')); // reserved: the click changed nothing
+            Assert.Contains("ShinyPearl", banned.Split(',')); // banned on page 2
             Assert.DoesNotContain("Syringe", Plugin.Settings.Profile(ArenaMode.Teams).BannedItems.Value);
         }
 

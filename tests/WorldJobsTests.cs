@@ -138,12 +138,16 @@ namespace ArenaPvP.Tests
         [Fact]
         public void J24_ALateJoinerCatchesUpToTheLeastEstablishedPlayerInsteadOfTheDropInPlugin()
         {
-            string log = Arena("Alice Bob", new[] { "dropin" }, "launch", "join Dave", "wait 11", "give Alice Hoof 4", "give Bob Hoof 2", "give Dave Hoof 3", "join Carol", "wait 1");
+            string log = Arena("Alice Bob", new[] { "dropin" }, "set 02 FFA/Anti-one-shot protection = false", "launch", "join Dave", "wait 11",
+                "give Alice Hoof 4", "give Bob Hoof 2", "give Dave Hoof 3", "join Carol", "wait 1");
             // Dave came during warmup: starting rewards, no catch-up.
             Assert.DoesNotContain("late arrival Dave", log);
             Assert.Contains("Arena late arrival Carol: 2 catch-up rewards (lowest item count 2).", log);
             Assert.DoesNotContain("[Info   : DropInMultiplayer] Gave", log);
             Assert.Equal(2, P("Carol").Rewards.Count);
+            // Carol leaves and comes back: her record (and kill) returns and no second catch-up is given.
+            Assert.DoesNotContain("late arrival Carol", ExampleHost.Run("wait 3", "kill Carol Bob", "leave Carol", "wait 1", "join Carol", "wait 1"));
+            Assert.Equal(1, P("Carol").Kills);
         }
 
         [Fact]

@@ -102,6 +102,7 @@ namespace RoR2
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instances.AsReadOnly();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = localPlayers.AsReadOnly();
         private static ulong nextId = 76561190000000000UL;
+        private static readonly Dictionary<string, ulong> idsByName = new Dictionary<string, ulong>();
 
         public new NetworkUserId id;
         public string userName = "";
@@ -158,7 +159,8 @@ namespace RoR2
             var user = go.AddComponent<NetworkUser>();
             user.userName = name;
             user.localUser = localUser;
-            user.id = new NetworkUserId(++nextId, 0);
+            // A player's id is their own: the same name joining again gets the same id.
+            user.id = new NetworkUserId(idsByName.TryGetValue(name, out var known) ? known : idsByName[name] = ++nextId, 0);
             if (localUser != null) localUser.currentNetworkUser = user;
             DontDestroyOnLoad(go);
             go.SetActive(true);

@@ -106,6 +106,8 @@ namespace RoR2
             if (!NetworkServer.active || !user) return null;
             if (userMasters.TryGetValue(user.id, out var existing) && existing)
             {
+                // A returning player takes back their master.
+                existing.playerCharacterMasterController.LinkToNetworkUserServer(user);
                 user.masterObject = existing.gameObject;
                 return existing;
             }
