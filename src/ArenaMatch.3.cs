@@ -59,7 +59,7 @@ namespace ArenaPvP {
     internal static byte[] Encode(string json) {
       var output = new MemoryStream();
       using (var deflate = new DeflateStream(output, CompressionLevel.Optimal)) {
-        var bytes = Encoding.UTF8.GetBytes(json ?? "");
+        var bytes = Encoding.UTF8.GetBytes(json);
         deflate.Write(bytes, 0, bytes.Length);
       }
       return output.ToArray();
