@@ -321,15 +321,14 @@ namespace ArenaPvP
         {
             this.bot = bot;
             ai = GetComponent<BaseAI>();
-            if (!ai) Plugin.Warn("Arena bot " + bodyName + " has no native AI to direct.");
         }
 
         internal void Think(ArenaMatch match, List<BotTarget> targets, float now)
         {
             // Each bot's period differs by up to 20%, so decisions drift apart instead of landing
             // on the same tick.
-            NextThink = now + match.Rules.BotThinkSeconds * (.9f + .2f * (bot == null ? 0 : bot.BotOrdinal * .618f % 1f));
-            var body = bot == null || bot.BotRemoved || bot.Dead || !bot.Master ? null : bot.Master.GetBody();
+            NextThink = now + match.Rules.BotThinkSeconds * (.9f + .2f * (bot.BotOrdinal * .618f % 1f));
+            var body = bot.BotRemoved || bot.Dead || !bot.Master ? null : bot.Master.GetBody();
             if (!ai || !body) return;
             var hill = match.Rules.Mode == ArenaMode.KOTH ? match.Hill.View(match.Rules) : null;
             if (hill != null && !hill.Ready) hill = null;
