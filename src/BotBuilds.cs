@@ -48,7 +48,7 @@ public static class BotBuildRules {
     };
 
     /// <summary>
-    /// KOTH mode forces Bulwark for every third identity before the per-body split, so each body
+    /// Hill mode forces Bulwark for every third identity before the per-body split, so each body
     /// alternates between two builds by identity.
     /// </summary>
     public static BotBuildKind ForBody(string body, int identity, bool hill) {
