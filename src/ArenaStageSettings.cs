@@ -259,7 +259,8 @@ namespace ArenaPvP
 			LastClosedFrame = Time.frameCount;
 			// Destroy is deferred to the end of the frame, so the canvas is hidden at once.
 			if (canvasObject) canvasObject.SetActive(false);
-			// Update stops at once too: the hidden grid has no art to refresh.
+			// Update stops at once too: under the hidden canvas GetComponentInParent finds no art target,
+			// so the next Update would throw.
 			enabled = false;
 			Destroy(gameObject);
 		}
