@@ -34,7 +34,6 @@ namespace RoR2.CharacterAI
             public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
             public HealthComponent healthComponent => characterBody ? characterBody.healthComponent : null;
             public bool hasValidTarget => healthComponent && healthComponent.alive;
-            public void Reset() { target = null; }
         }
 
         public float fullVision = 200f;

@@ -39,24 +39,10 @@ namespace RoR2
             if (bodies == null) Build();
         }
 
-        public static int bodyCount => Bodies.Count;
-
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex)
         {
             int index = (int)bodyIndex;
             return index >= 0 && index < Bodies.Count ? Bodies[index] : null;
-        }
-
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex)
-        {
-            GameObject prefab = GetBodyPrefab(bodyIndex);
-            return prefab ? prefab.GetComponent<CharacterBody>() : null;
-        }
-
-        public static string GetBodyName(BodyIndex bodyIndex)
-        {
-            GameObject prefab = GetBodyPrefab(bodyIndex);
-            return prefab ? prefab.name : null;
         }
 
         public static BodyIndex FindBodyIndex(string bodyName)
@@ -64,12 +50,6 @@ namespace RoR2
             for (int i = 0; i < Bodies.Count; i++)
                 if (Bodies[i].name == bodyName) return (BodyIndex)i;
             return BodyIndex.None;
-        }
-
-        public static BodyIndex FindBodyIndex(GameObject bodyObject)
-        {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.bodyIndex : BodyIndex.None;
         }
 
         public static GameObject FindBodyPrefab(string bodyName) { return GetBodyPrefab(FindBodyIndex(bodyName)); }
@@ -179,8 +159,6 @@ namespace RoR2
                 return masters;
             }
         }
-
-        public static int masterCount => Masters.Count;
 
         public static GameObject GetMasterPrefab(MasterIndex masterIndex)
         {

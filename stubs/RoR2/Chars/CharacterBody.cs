@@ -46,7 +46,6 @@ namespace RoR2
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public Vector3 footPosition => transform.position;
         public Vector3 corePosition => transform.position + Vector3.up;
-        public Vector3 aimOrigin => corePosition;
 
         private void Awake()
         {
@@ -97,7 +96,6 @@ namespace RoR2
         }
 
         public bool HasBuff(BuffIndex buffIndex) { return GetBuffCount(buffIndex) > 0; }
-        public bool HasBuff(BuffDef buffDef) { return buffDef && HasBuff(buffDef.buffIndex); }
         public int GetBuffCount(BuffIndex buffIndex) { return buffs != null && buffs.TryGetValue(buffIndex, out int count) ? count : 0; }
 
         public void AddBuff(BuffIndex buffIndex)

@@ -60,7 +60,6 @@ namespace RoR2
         }
 
         public CharacterBody GetBody() { return bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null; }
-        public GameObject GetBodyObject() { return bodyInstanceObject ? bodyInstanceObject : null; }
 
         public void GiveMoney(uint amount) { money += amount; }
 
@@ -158,7 +157,6 @@ namespace RoR2
     public partial class MinionOwnership : NetworkBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public NetworkInstanceId ownerMasterId => ownerMaster ? ownerMaster.netId : NetworkInstanceId.Invalid;
 
         public void SetOwner(CharacterMaster newOwnerMaster)
         {

@@ -14,7 +14,6 @@ namespace RoR2
     {
         public BuffIndex buffIndex = BuffIndex.None;
         public bool canStack;
-        public bool isDebuff;
         public bool isElite;
     }
 
@@ -29,27 +28,9 @@ namespace RoR2
             int index = (int)buffIndex;
             return index >= 0 && index < buffDefs.Count ? buffDefs[index] : null;
         }
-
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            for (int i = 0; i < buffDefs.Count; i++)
-                if (buffDefs[i] && buffDefs[i].name == buffName) return (BuffIndex)i;
-            return BuffIndex.None;
-        }
-
-        // Gives the buff the next index (for content stand-ins that define buffs).
-        internal static BuffDef Register(BuffDef buffDef)
-        {
-            if (buffDef.buffIndex == BuffIndex.None)
-            {
-                buffDef.buffIndex = (BuffIndex)buffDefs.Count;
-                buffDefs.Add(buffDef);
-            }
-            return buffDef;
-        }
     }
 
-    // Damage over time: each effect on a victim ticks a share of its damage every 0.2 s until it runs out.
+    // Damage over time: nothing in the stand-in inflicts it, so no victim has dots to remove.
     public partial class DotController : MonoBehaviour
     {
         public enum DotIndex
@@ -60,52 +41,8 @@ namespace RoR2
             Poison
         }
 
-        private class Dot
-        {
-            public DotIndex index;
-            public GameObject attacker;
-            public float damagePerTick;
-            public float remaining;
-        }
-
-        private List<Dot> dots;
-        private float tickTimer;
-
-        public static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration, float damagePerSecond)
-        {
-            if (!NetworkServer.active || !victimObject || dotIndex == DotIndex.None) return;
-            DotController controller = victimObject.GetComponent<DotController>();
-            if (!controller) controller = victimObject.AddComponent<DotController>();
-            controller.dots ??= new List<Dot>();
-            controller.dots.Add(new Dot { index = dotIndex, attacker = attackerObject, damagePerTick = damagePerSecond * 0.2f, remaining = duration });
-        }
-
         public static void RemoveAllDots(GameObject victimObject)
         {
-            DotController controller = victimObject ? victimObject.GetComponent<DotController>() : null;
-            if (controller && controller.dots != null) controller.dots.Clear();
-        }
-
-        public bool HasDotActive(DotIndex dotIndex) { return dots != null && dots.Exists(d => d.index == dotIndex); }
-
-        private void FixedUpdate()
-        {
-            if (!NetworkServer.active || dots == null || dots.Count == 0) return;
-            tickTimer += Time.fixedDeltaTime;
-            if (tickTimer < 0.2f) return;
-            tickTimer -= 0.2f;
-            HealthComponent health = GetComponent<HealthComponent>();
-            foreach (Dot dot in dots.ToArray())
-            {
-                dot.remaining -= 0.2f;
-                if (dot.remaining <= 0f) dots.Remove(dot);
-                if (health && health.alive)
-                    health.TakeDamage(new DamageInfo
-                    {
-                        damage = dot.damagePerTick, attacker = dot.attacker, position = transform.position,
-                        procCoefficient = 0f, damageType = DamageType.DoT, dotIndex = dot.index
-                    });
-            }
         }
     }
 
@@ -134,8 +71,6 @@ namespace RoR2
             }
             return hit;
         }
-
-        public void ResetIgnoredHealthComponents() { ignored.Clear(); }
     }
 }
 
@@ -145,7 +80,6 @@ namespace RoR2.Projectile
     {
         public GameObject owner;
         public TeamFilter teamFilter;
-        public ProcChainMask procChainMask;
 
         private void Awake() { teamFilter = GetComponent<TeamFilter>(); }
     }

@@ -19,7 +19,6 @@ namespace RoR2
         private bool suppressUntilReleased;
 
         public NetworkUser networkUser { get; private set; }
-        public GameObject networkUserObject => networkUser ? networkUser.gameObject : null;
         public CharacterMaster master { get; private set; }
         public CharacterBody body => master ? master.GetBody() : null;
 
@@ -87,7 +86,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {
@@ -105,8 +103,6 @@ namespace RoR2
             get { return aim; }
             set { if (value.sqrMagnitude > 0f) aim = value.normalized; }
         }
-
-        public Vector3 aimOrigin => transform.position + Vector3.up;
     }
 
     // Moves the body on flat ground at y = 0: walking along moveDirection, jumping and falling.

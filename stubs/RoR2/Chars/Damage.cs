@@ -17,17 +17,6 @@ namespace RoR2
         DoT = 1u << 6
     }
 
-    public enum DamageColorIndex : byte
-    {
-        Default,
-        Bleed,
-        Heal,
-        Item,
-        DeathMark,
-        Poison,
-        Void
-    }
-
     public partial struct DamageTypeCombo
     {
         public DamageType damageType;
@@ -42,7 +31,6 @@ namespace RoR2
 
     public partial struct ProcChainMask
     {
-        public uint mask;
     }
 
     public partial class DamageInfo
@@ -52,11 +40,8 @@ namespace RoR2
         public GameObject attacker;
         public GameObject inflictor;
         public Vector3 position;
-        public Vector3 force;
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public bool rejected;
     }

@@ -117,7 +117,6 @@ namespace EntityStates
         public string typeName;
 
         public SerializableEntityStateType(Type stateType) { typeName = stateType?.AssemblyQualifiedName; }
-        public SerializableEntityStateType(string typeName) { this.typeName = typeName; }
 
         public Type stateType
         {

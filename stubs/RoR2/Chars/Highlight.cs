@@ -19,10 +19,7 @@ namespace RoR2
         public HighlightColor highlightColor;
         public Color CustomColor;
         public bool isOn;
-        public float strength = 1f;
         private List<Renderer> targetRenderers;
-
-        public IReadOnlyList<Renderer> targetRendererList => targetRenderers ??= new List<Renderer>();
 
         public void SetTargetRendererList(List<Renderer> renderers)
         {

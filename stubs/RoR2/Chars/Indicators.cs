@@ -50,7 +50,6 @@ namespace RoR2
     public partial class CharacterModel : MonoBehaviour
     {
         public CharacterBody body;
-        public int invisibilityCount;
 
         private void Awake() { body = GetComponentInParent<CharacterBody>(); }
     }

@@ -53,7 +53,6 @@ namespace RoR2
         public uint accessibleEquipmentSetCount => 1u;
         public EquipmentLocation activeEquipmentLocation => new EquipmentLocation { slot = activeEquipmentSlot, set = 0 };
         public EquipmentIndex currentEquipmentIndex => GetEquipment(activeEquipmentLocation).equipmentIndex;
-        public EquipmentIndex alternateEquipmentIndex => GetEquipment(new EquipmentLocation { slot = activeEquipmentSlot == 0 ? 1u : 0u }).equipmentIndex;
         private List<EquipmentState[]> Slots => slots ??= new List<EquipmentState[]> { new[] { EquipmentState.empty } };
         private Dictionary<ItemIndex, int> Permanent => permanent ??= new Dictionary<ItemIndex, int>();
         private Dictionary<ItemIndex, int> Temporary => temporary ??= new Dictionary<ItemIndex, int>();
@@ -83,23 +82,16 @@ namespace RoR2
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) { if (itemDef) GiveItemPermanent(itemDef.itemIndex, count); }
         public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) { if (count > 0) Add(Permanent, itemIndex, -count); }
         public void RemoveItemPermanent(ItemDef itemDef, int count = 1) { if (itemDef) RemoveItemPermanent(itemDef.itemIndex, count); }
-        public void GiveItemTemp(ItemIndex itemIndex, int count = 1) { if (count > 0) Add(Temporary, itemIndex, count); }
         public void RemoveItemTemp(ItemIndex itemIndex, int count = 1) { if (count > 0) Add(Temporary, itemIndex, -count); }
         public void GiveItem(ItemIndex itemIndex, int count = 1) { GiveItemPermanent(itemIndex, count); }
-        public void GiveItem(ItemDef itemDef, int count = 1) { GiveItemPermanent(itemDef, count); }
-        public void RemoveItem(ItemIndex itemIndex, int count = 1) { RemoveItemPermanent(itemIndex, count); }
-        public void RemoveItem(ItemDef itemDef, int count = 1) { RemoveItemPermanent(itemDef, count); }
 
         public int GetItemCountPermanent(ItemIndex itemIndex) { return Count(Permanent, itemIndex); }
         public int GetItemCountPermanent(ItemDef itemDef) { return itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0; }
         public int GetItemCountTemp(ItemIndex itemIndex) { return Count(Temporary, itemIndex); }
         public int GetItemCountTotal(ItemIndex itemIndex) { return Count(Permanent, itemIndex) + Count(Temporary, itemIndex); }
-        public int GetItemCountTotal(ItemDef itemDef) { return itemDef ? GetItemCountTotal(itemDef.itemIndex) : 0; }
         // Disabled items hold their stacks but have no effect.
         public int GetItemCountEffective(ItemIndex itemIndex) { return IsItemDisabled(itemIndex) ? 0 : GetItemCountTotal(itemIndex); }
         public int GetItemCountEffective(ItemDef itemDef) { return itemDef ? GetItemCountEffective(itemDef.itemIndex) : 0; }
-        public int GetItemCount(ItemIndex itemIndex) { return GetItemCountEffective(itemIndex); }
-        public int GetItemCount(ItemDef itemDef) { return GetItemCountEffective(itemDef); }
         public bool IsItemDisabled(ItemIndex itemIndex) { return inventoryDisabled; }
         public bool GetEquipmentDisabled() { return inventoryDisabled || equipmentDisabled; }
 
@@ -110,7 +102,6 @@ namespace RoR2
         }
 
         public EquipmentState GetEquipment(ref EquipmentLocation location) { return GetEquipment(location); }
-        public EquipmentIndex GetEquipmentIndex() { return currentEquipmentIndex; }
 
         // Writing past the last slot adds slots up to it.
         public void SetEquipment(ref EquipmentState equipmentState, ref EquipmentLocation location)
@@ -202,7 +193,6 @@ namespace RoR2
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public Inventory inventory => characterBody ? characterBody.inventory : null;
         public EquipmentIndex equipmentIndex => inventory ? inventory.currentEquipmentIndex : EquipmentIndex.None;
-        public byte activeEquipmentSlot => inventory ? inventory.activeEquipmentSlot : (byte)0;
 
         private void FixedUpdate()
         {

@@ -55,7 +55,6 @@ namespace RoR2
         public float rechargeStopwatch;
         private bool filled;
 
-        public CharacterBody characterBody => GetComponent<CharacterBody>();
         public int maxStock => skillDef ? skillDef.baseMaxStock : 1;
         public float cooldownRemaining => stock >= maxStock || !skillDef ? 0f : Mathf.Max(0f, skillDef.baseRechargeInterval - rechargeStopwatch);
 
@@ -95,7 +94,6 @@ namespace RoR2.Skills
     public partial class SkillDef : ScriptableObject
     {
         public string skillName;
-        public string skillNameToken;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
         public InterruptPriority interruptPriority = InterruptPriority.Any;

@@ -45,8 +45,6 @@ namespace RoR2
             EngineLoop.onReset += () => teamDefs.RemoveRange(builtInCount, teamDefs.Count - builtInCount);
         }
 
-        public static int teamCount => teamDefs.Count;
-
         public static TeamDef GetTeamDef(TeamIndex teamIndex)
         {
             int index = (int)teamIndex;

@@ -11,7 +11,6 @@ namespace RoR2
         public InputBankTest currentPassengerInputBank => currentPassengerBody ? currentPassengerBody.inputBank : null;
         public bool hasPassenger => currentPassengerBody;
 
-        public string GetContextString(Interactor activator) => "Enter";
         public Interactability GetInteractability(Interactor activator) =>
             disableInteraction ? Interactability.Disabled : hasPassenger ? Interactability.ConditionsNotMet : Interactability.Available;
         public void OnInteractionBegin(Interactor activator) { if (activator) AssignPassenger(activator.gameObject); }

@@ -16,9 +16,6 @@ namespace RoR2
         private static bool sceneHooked;
         private static readonly HashSet<NetworkClient> handledClients = new HashSet<NetworkClient>();
 
-        public static bool isInMultiPlayer => NetworkServer.active ? NetworkServer.connections.Count > 1 : NetworkClient.active;
-        public static bool isInSinglePlayer => NetworkServer.active && NetworkServer.connections.Count <= 1;
-
         // Starts the game: the application object, content catalogs and the scene-content hook. // host control
         public static void Boot() // host control
         {

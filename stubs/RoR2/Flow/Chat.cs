@@ -11,7 +11,6 @@ namespace RoR2
     {
         public const short BroadcastChatId = 59;
         private static readonly List<string> log = new List<string>();
-        public static IReadOnlyList<string> readOnlyLog => log;
         public static event Action onChatChanged;
 
         internal static void Clear() => log.Clear();

@@ -1,7 +1,6 @@
 // Stand-in for the game's (RoR2) console: [ConCommand] static methods found in the loaded assemblies, run by name.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -30,35 +29,6 @@ namespace RoR2
         public List<string> userArgs;
         public NetworkUser sender;
         public string commandName;
-
-        public int Count => userArgs?.Count ?? 0;
-        public string this[int index] => userArgs[index];
-        public CharacterMaster senderMaster => sender ? sender.master : null;
-        public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
-
-        public void CheckArgumentCount(int count)
-        {
-            if (Count < count) throw new ConCommandException("At least " + count + " argument(s) required, " + Count + " received.");
-        }
-
-        public string GetArgString(int index)
-        {
-            CheckArgumentCount(index + 1);
-            return userArgs[index];
-        }
-
-        public int GetArgInt(int index) =>
-            int.TryParse(GetArgString(index), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : throw new ConCommandException("Argument " + index + " must be an integer.");
-
-        public float GetArgFloat(int index) =>
-            float.TryParse(GetArgString(index), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : throw new ConCommandException("Argument " + index + " must be a number.");
-
-        public bool GetArgBool(int index) => GetArgString(index) is var text && (text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase));
-    }
-
-    public partial class ConCommandException : Exception
-    {
-        public ConCommandException(string message) : base(message) { }
     }
 
     public partial class Console : MonoBehaviour
@@ -98,9 +68,6 @@ namespace RoR2
             }
         }
 
-        // Runs one command line ("name arg1 \"arg 2\"") for the sender.
-        public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false) => RunCmd(sender, cmd);
-
         // Runs a console command by name; false when no such command exists. // host control
         public static bool RunCmd(NetworkUser sender, string line) // host control
         {
@@ -113,11 +80,7 @@ namespace RoR2
                 return false;
             }
             var args = new ConCommandArgs { commandName = words[0], sender = sender, userArgs = words.Skip(1).ToList() };
-            try { command.method.Invoke(null, new object[] { args }); }
-            catch (TargetInvocationException e) when (e.InnerException is ConCommandException)
-            {
-                System.Console.WriteLine(e.InnerException.Message);
-            }
+            command.method.Invoke(null, new object[] { args });
             return true;
         }
 

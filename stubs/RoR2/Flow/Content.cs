@@ -13,23 +13,9 @@ namespace RoR2
             public static ItemDef LevelBonus => Item("LevelBonus");
             public static ItemDef UseAmbientLevel => Item("UseAmbientLevel");
             public static ItemDef InvadingDoppelganger => Item("InvadingDoppelganger");
-            public static ItemDef ExtraLife => Item("ExtraLife");
-            public static ItemDef ScrapWhite => Item("ScrapWhite");
-            public static ItemDef ScrapGreen => Item("ScrapGreen");
-            public static ItemDef ScrapRed => Item("ScrapRed");
-            public static ItemDef ScrapYellow => Item("ScrapYellow");
         }
 
         internal static ItemDef Item(string name) => ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex(name));
-    }
-
-    public static partial class DLC1Content
-    {
-        public static partial class Items
-        {
-            public static ItemDef BearVoid => RoR2Content.Item("BearVoid");
-            public static ItemDef ExtraLifeVoid => RoR2Content.Item("ExtraLifeVoid");
-        }
     }
 
     public static partial class DLC2Content
@@ -42,7 +28,7 @@ namespace RoR2
 
     public partial class ExpansionDef : ScriptableObject
     {
-        public string nameToken, descriptionToken;
+        public string nameToken;
         public RuleChoiceDef enabledChoice;
     }
 
@@ -76,7 +62,7 @@ namespace RoR2
 
     public partial class ArtifactDef : ScriptableObject
     {
-        public string cachedName, nameToken, descriptionToken;
+        public string cachedName, nameToken;
     }
 
     public static partial class ArtifactCatalog
@@ -103,15 +89,6 @@ namespace RoR2
         }
 
         private static void Clear() => defs = null;
-
-        public static ArtifactDef FindArtifactDef(string name) => artifactDefs.FirstOrDefault(a => a.cachedName == name);
-    }
-
-    // The artifacts switched on in the current run's rule book.
-    public static partial class RunArtifactManager
-    {
-        public static bool IsArtifactEnabled(ArtifactDef artifact) =>
-            Run.instance && artifact && Run.instance.ruleBook.IsArtifactEnabled(artifact);
     }
 }
 

@@ -19,7 +19,6 @@ namespace RoR2
         public readonly string nameToken, descriptionToken, serverTag;
         public readonly Color color;
         public readonly bool countsAsHardMode;
-        public Sprite iconSprite;
 
         public DifficultyDef(float scalingValue, string nameToken, string iconPath, string descriptionToken, Color color, string serverTag, bool countsAsHardMode)
         {
@@ -30,8 +29,6 @@ namespace RoR2
             this.serverTag = serverTag;
             this.countsAsHardMode = countsAsHardMode;
         }
-
-        public Sprite GetIconSprite() => iconSprite;
     }
 
     public static partial class DifficultyCatalog

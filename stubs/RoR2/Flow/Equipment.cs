@@ -13,8 +13,7 @@ namespace RoR2
     public partial class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-        public bool canDrop = true, isLunar, isBoss;
-        public float cooldown = 45f;
+        public bool canDrop = true, isLunar;
         public BuffDef passiveBuffDef;
         public ExpansionDef requiredExpansion;
         public string nameToken, pickupToken, descriptionToken;

@@ -14,7 +14,6 @@ namespace RoR2
 
     public interface IInteractable
     {
-        string GetContextString(Interactor activator);
         Interactability GetInteractability(Interactor activator);
         void OnInteractionBegin(Interactor activator);
     }
@@ -22,8 +21,6 @@ namespace RoR2
     // Sits on a body; uses the interactables of an object.
     public partial class Interactor : MonoBehaviour
     {
-        public float maxInteractionDistance = 3f;
-
         // Server: begins every available interaction on the object.
         public void AttemptInteraction(GameObject interactableObject)
         {
@@ -36,7 +33,6 @@ namespace RoR2
     public partial class GenericDisplayNameProvider : MonoBehaviour
     {
         public string displayToken;
-        public string GetDisplayName() => Language.GetString(displayToken);
     }
 
     // A paid interactable (a chest): takes the activator's money and drops an item.
@@ -44,12 +40,7 @@ namespace RoR2
     {
         public int cost = 25;
         public bool available = true;
-        public string contextToken = "CHEST1_CONTEXT";
         public ItemTier dropTier = ItemTier.Tier1;
-
-        public string GetContextString(Interactor activator) => Language.GetString(contextToken) + " ($" + cost + ")";
-        public bool ShouldDisplayHologram(GameObject viewer) => available;
-        public string GetHologramText() => "$" + cost;
 
         public Interactability GetInteractability(Interactor activator)
         {
@@ -89,7 +80,6 @@ namespace RoR2
         private void Awake() => instance = this;
         private void OnDestroy() { if (instance == this) instance = null; }
 
-        public string GetContextString(Interactor activator) => activationState == ActivationState.Idle ? "Activate the teleporter" : "Enter the teleporter";
         public Interactability GetInteractability(Interactor activator) =>
             activationState == ActivationState.Charging ? Interactability.ConditionsNotMet : Interactability.Available;
 
@@ -162,32 +152,21 @@ namespace RoR2
         }
     }
 
-    // A stage objective: announced to everyone when the stage starts.
+    // A stage objective; the plug-in finds mission controllers by their type names alone.
     public abstract partial class StageMissionController : NetworkBehaviour
     {
-        public int objectivesRemaining = 3;
-        protected abstract string objectiveText { get; }
-
-        protected void Start()
-        {
-            if (NetworkServer.active) Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = objectiveText });
-        }
     }
 
     public partial class VoidStageMissionController : StageMissionController
     {
-        protected override string objectiveText => "Charge the deep void signals (" + objectivesRemaining + " remaining).";
     }
 
     public partial class MoonBatteryMissionController : StageMissionController
     {
-        protected override string objectiveText => "Charge the pillars (" + objectivesRemaining + " remaining).";
     }
 
     public partial class VoidRaidGauntletController : NetworkBehaviour
     {
-        public int gauntletIndex;
-
         private void Start()
         {
             if (NetworkServer.active) Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "The gauntlet opens." });
@@ -200,7 +179,5 @@ namespace RoR2.Hologram
     // Something that shows a floating text (a price) above itself.
     public interface IHologramContentProvider
     {
-        bool ShouldDisplayHologram(GameObject viewer);
-        string GetHologramText();
     }
 }

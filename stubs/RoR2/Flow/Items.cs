@@ -152,8 +152,6 @@ namespace RoR2
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < Defs.Length ? Defs[(int)index] : null;
 
         public static ItemIndex FindItemIndex(string name) => Defs.FirstOrDefault(d => d.name == name)?.itemIndex ?? ItemIndex.None;
-
-        public static IEnumerable<ItemDef> allItemDefs => Defs;
     }
 }
 

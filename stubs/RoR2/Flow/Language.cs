@@ -29,16 +29,8 @@ namespace RoR2
             ["GAME_OVER"] = "Every survivor has fallen. The run is over.",
             ["TELEPORTER_ACTIVATED"] = "{0} activated the teleporter.",
         };
-        private static string currentName = "en";
 
         public static event Action onCurrentLanguageChanged;
-
-        // Name of the current language; setting it fires onCurrentLanguageChanged.
-        public static string currentLanguageName
-        {
-            get => currentName;
-            set { currentName = value; onCurrentLanguageChanged?.Invoke(); }
-        }
 
         public static string GetString(string token)
         {

@@ -89,8 +89,6 @@ namespace RoR2
         public bool Equals(NetworkUserId other) => value == other.value && subId == other.subId;
         public override bool Equals(object other) => other is NetworkUserId id && Equals(id);
         public override int GetHashCode() => value.GetHashCode() * 31 + subId;
-        public static bool operator ==(NetworkUserId a, NetworkUserId b) => a.Equals(b);
-        public static bool operator !=(NetworkUserId a, NetworkUserId b) => !a.Equals(b);
         public override string ToString() => value + "." + subId;
     }
 
@@ -100,7 +98,6 @@ namespace RoR2
         private static readonly List<NetworkUser> instances = new List<NetworkUser>();
         private static readonly List<NetworkUser> localPlayers = new List<NetworkUser>();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instances.AsReadOnly();
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = localPlayers.AsReadOnly();
         private static ulong nextId = 76561190000000000UL;
 
         public new NetworkUserId id;
@@ -111,10 +108,8 @@ namespace RoR2
 
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
         public bool isParticipating => !Run.instance || Run.instance.userMasters.ContainsKey(id);
-        public MPEventSystem eventSystem => localUser?.eventSystem;
 
         public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
-        public string GetNetworkPlayerName() => userName;
 
         // The preferred body, else the first survivor's.
         public GameObject GetBodyPrefab()
@@ -197,7 +192,6 @@ namespace RoR2
         public MPEventSystem eventSystem;
         public CameraRigController cameraRigController;
 
-        public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => currentNetworkUser ? currentNetworkUser.GetCurrentBody() : null;
     }
 

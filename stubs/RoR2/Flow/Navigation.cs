@@ -19,10 +19,7 @@ namespace RoR2
     // The game's physics layers (flat ground is on "world").
     public partial struct LayerIndex
     {
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
         public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex pickups = new LayerIndex(13);
-        public static readonly LayerIndex entityPrecise = new LayerIndex(22);
         public readonly int intVal;
 
         private LayerIndex(int value) { intVal = value; }
@@ -80,7 +77,6 @@ namespace RoR2.Navigation
     {
         public partial struct NodeIndex : IEquatable<NodeIndex>
         {
-            public static readonly NodeIndex invalid = new NodeIndex(-1);
             public int nodeIndex;
             public NodeIndex(int nodeIndex) { this.nodeIndex = nodeIndex; }
             public bool Equals(NodeIndex other) => nodeIndex == other.nodeIndex;
@@ -131,19 +127,6 @@ namespace RoR2.Navigation
             bool valid = node.nodeIndex >= 0 && node.nodeIndex < nodes.Length;
             position = valid ? nodes[node.nodeIndex].position : Vector3.zero;
             return valid;
-        }
-
-        // The node nearest to a position, or invalid when the graph is empty.
-        public NodeIndex FindClosestNode(Vector3 position)
-        {
-            var best = NodeIndex.invalid;
-            float distance = float.PositiveInfinity;
-            for (int i = 0; i < nodes.Length; i++)
-            {
-                float d = (nodes[i].position - position).sqrMagnitude;
-                if (d < distance) { distance = d; best = new NodeIndex(i); }
-            }
-            return best;
         }
     }
 }

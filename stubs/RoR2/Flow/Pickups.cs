@@ -15,7 +15,6 @@ namespace RoR2
 
         public PickupIndex(int value) { this.value = value < 0 ? -1 : value; }
 
-        public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object other) => other is PickupIndex index && Equals(index);
         public override int GetHashCode() => value;
@@ -101,8 +100,6 @@ namespace RoR2
             return def ? (Color)def.color : Color.white;
         }
 
-        public static int pickupCount => Defs.Count;
-
         public static PickupDef GetPickupDef(PickupIndex index) => index.value >= 0 && index.value < Defs.Count ? Defs[index.value] : null;
 
         public static PickupIndex FindPickupIndex(ItemIndex item) =>
@@ -113,9 +110,6 @@ namespace RoR2
 
         public static PickupIndex FindPickupIndex(ItemTier tier) =>
             Defs.FirstOrDefault(d => d.itemTier == tier && d.itemIndex == ItemIndex.None && d.equipmentIndex == EquipmentIndex.None)?.pickupIndex ?? PickupIndex.none;
-
-        public static PickupIndex FindPickupIndex(string internalName) =>
-            Defs.FirstOrDefault(d => d.internalName == internalName)?.pickupIndex ?? PickupIndex.none;
     }
 
     // A pickup lying in the world; a body that touches it takes it.

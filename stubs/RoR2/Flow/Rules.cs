@@ -39,8 +39,6 @@ namespace RoR2
             choices.Add(choice);
             return choice;
         }
-
-        public RuleChoiceDef FindChoice(string localName) => choices.FirstOrDefault(c => c.localName == localName);
     }
 
     public partial class RuleChoiceDef
@@ -128,12 +126,8 @@ namespace RoR2
         }
 
         public static int ruleCount { get { Init(); return rules.Count; } }
-        public static int choiceCount { get { Init(); return choices.Count; } }
         public static int categoryCount { get { Init(); return categories.Count; } }
         public static IReadOnlyList<RuleDef> allRuleDefs { get { Init(); return rules; } }
-        public static IReadOnlyList<RuleCategoryDef> allCategoryDefs { get { Init(); return categories; } }
-        public static RuleDef GetRuleDef(int index) { Init(); return index >= 0 && index < rules.Count ? rules[index] : null; }
-        public static RuleChoiceDef GetChoiceDef(int index) { Init(); return index >= 0 && index < choices.Count ? choices[index] : null; }
         public static RuleCategoryDef GetCategoryDef(int index) { Init(); return index >= 0 && index < categories.Count ? categories[index] : null; }
         public static RuleDef FindRuleDef(string name) { Init(); return rules.FirstOrDefault(r => r.globalName == name); }
         public static RuleChoiceDef FindChoiceDef(string name) { Init(); return choices.FirstOrDefault(c => c.globalName == name); }
@@ -173,9 +167,6 @@ namespace RoR2
         public bool IsChoiceActive(RuleChoiceDef choice) => choice != null && GetRuleChoice(choice.ruleDef) == choice;
 
         public DifficultyIndex FindDifficulty() => GetRuleChoice(RuleCatalog.difficultyRuleDef)?.difficultyIndex ?? DifficultyIndex.Invalid;
-
-        public bool IsArtifactEnabled(ArtifactDef artifact) =>
-            IsChoiceActive(RuleCatalog.FindChoiceDef("Artifacts." + artifact.cachedName + ".On"));
 
         public override bool Equals(object other) => other is RuleBook book && values.SequenceEqual(book.values);
 

@@ -15,7 +15,6 @@ namespace RoR2
         private static readonly System.Random seedSource = new System.Random();
 
         public GameModeIndex gameModeIndex = GameModeIndex.Invalid;
-        public string nameToken = "GAMEMODE_CLASSIC_RUN_NAME";
         public RuleBook ruleBook = new RuleBook();
         public ulong seed;
         public Xoroshiro128Plus runRNG, nextStageRng, stageRng;
@@ -28,7 +27,6 @@ namespace RoR2
         private bool playerSeenAlive;
         private float gameOverAt = -1f;
 
-        public float time => fixedTime;
         public DifficultyIndex selectedDifficulty => ruleBook.FindDifficulty();
         public bool isGameOverServer => gameOverAt >= 0f;
         public virtual bool spawnWithPod => true;
@@ -175,8 +173,6 @@ namespace RoR2
     {
         private static Run classic;
 
-        public static int gameModeCount => 1;
-
         public static Run GetGameModePrefabComponent(GameModeIndex index)
         {
             if (index != 0) return null;
@@ -191,8 +187,6 @@ namespace RoR2
             }
             return classic;
         }
-
-        public static GameModeIndex FindGameModeIndex(string name) => name == "ClassicRun" ? 0 : GameModeIndex.Invalid;
     }
 
     // Server session that starts and ends runs.
@@ -261,8 +255,6 @@ namespace RoR2
             }
         }
 
-        public uint nextUint => (uint)(nextUlong >> 32);
-        public bool nextBool => (nextUlong & 1) != 0;
         public float nextNormalizedFloat => (nextUlong >> 40) / (float)(1 << 24);
 
         public float RangeFloat(float min, float max) => min + (max - min) * nextNormalizedFloat;

@@ -81,7 +81,6 @@ namespace RoR2
         private static void Clear() => defs = null;
 
         public static int sceneDefCount => Defs.Length;
-        public static IEnumerable<SceneDef> allSceneDefs => Defs;
         public static SceneDef mostRecentSceneDef { get; private set; }
 
         public static SceneDef GetSceneDef(SceneIndex index) => index >= 0 && (int)index < Defs.Length ? Defs[(int)index] : null;

@@ -26,7 +26,6 @@ namespace RoR2
         public GameObject panelInstance;
         public event Action<UniquePickup> onUniquePickupSelected;
 
-        public string GetContextString(Interactor activator) => Language.GetString(contextString);
         public Interactability GetInteractability(Interactor activator) => enabled ? Interactability.Available : Interactability.Disabled;
 
         // Server: the activator's choices; the scrapper learns who is using it.

@@ -1,6 +1,5 @@
 // Stand-in for the game's (RoR2) survivor catalog: the playable bodies, from the body catalog.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -57,11 +56,5 @@ namespace RoR2
         public static int survivorCount => Defs.Count;
 
         public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => index >= 0 && (int)index < Defs.Count ? Defs[(int)index] : null;
-
-        public static SurvivorDef FindSurvivorDef(string name) => Defs.FirstOrDefault(s => s.cachedName == name);
-
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => Defs.FirstOrDefault(s => s.bodyPrefab == body);
-
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs => Defs;
     }
 }

@@ -59,8 +59,6 @@ namespace RoR2.UI
     // Finds the event system for its object from the nearest provider above it.
     public partial class MPEventSystemLocator : MonoBehaviour
     {
-        public MPEventSystem eventSystem => Locate(gameObject);
-
         internal static MPEventSystem Locate(GameObject target)
         {
             var provider = target.GetComponentInParent<MPEventSystemProvider>(true);
