@@ -6,25 +6,12 @@ namespace BepInEx.Bootstrap
 {
     public static partial class Chainloader
     {
-        static GameObject manager;
-
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         // A reset engine has destroyed every plug-in.
         static Chainloader()
         {
             EngineLoop.onReset += PluginInfos.Clear;
-        }
-
-        // host control: loads a plug-in as the loader does, on the loader's object that survives scene loads.
-        public static T LoadPlugin<T>() where T : BaseUnityPlugin
-        {
-            if (!manager)
-            {
-                manager = new GameObject("BepInEx_Manager");
-                Object.DontDestroyOnLoad(manager);
-            }
-            return manager.AddComponent<T>();
         }
 
         // host control: lists a loaded plug-in under its GUID (every BaseUnityPlugin registers itself when created).

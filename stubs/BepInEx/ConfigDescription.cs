@@ -22,8 +22,6 @@ namespace BepInEx.Configuration
 
         public override bool Equals(object obj) { return Equals(obj as ConfigDefinition); }
         public override int GetHashCode() { return HashCode.Combine(Section, Key); }
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) { return a is null ? b is null : a.Equals(b); }
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) { return !(a == b); }
         public override string ToString() { return Section + "." + Key; }
     }
 
@@ -52,7 +50,6 @@ namespace BepInEx.Configuration
         }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -74,11 +71,6 @@ namespace BepInEx.Configuration
             if (MinValue.CompareTo(value) > 0) return MinValue;
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         }
 
         public override string ToDescriptionString()

@@ -17,11 +17,7 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         // Values read from the file that no Bind has taken yet; they are written back on Save.
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-        public ICollection<ConfigDefinition> Keys { get { return entries.Keys; } }
-        public ConfigEntryBase this[ConfigDefinition key] { get { return entries[key]; } }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -54,12 +50,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        }
-
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = entries.TryGetValue(key, out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-            return entry != null;
         }
 
         // Drops a bound entry (its line disappears on the next Save); an unbound orphan of that key is dropped too.

@@ -19,10 +19,8 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get { return keys == null || keys.Length == 0 ? KeyCode.None : keys[0]; } }
         public System.Collections.Generic.IEnumerable<KeyCode> Modifiers { get { return (keys ?? Array.Empty<KeyCode>()).Skip(1); } }
 
-        // Down, pressed and up follow the main key while every modifier is held.
+        // Down follows the main key while every modifier is held.
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld(); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld(); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld(); }
 
         bool ModifiersHeld()
         {

@@ -33,12 +33,6 @@ namespace RiskOfOptions
             return options.TryGetValue(modGuid, out List<BaseOption> list) ? list : new List<BaseOption>();
         }
 
-        // host control: the text the mod set with SetModDescription, or "".
-        public static string DescriptionOf(string modGuid)
-        {
-            return descriptions.TryGetValue(modGuid, out string text) ? text : "";
-        }
-
         // host control: forgets every mod's options, as a fresh game start would (also on EngineLoop.Reset).
         public static void Reset()
         {

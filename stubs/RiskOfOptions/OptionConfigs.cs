@@ -8,7 +8,6 @@ namespace RiskOfOptions.OptionConfigs
         public string name = "";
         public string description = "";
         public string category = "";
-        public bool restartRequired;
         public IsDisabledDelegate checkIfDisabled;
     }
 
@@ -32,6 +31,5 @@ namespace RiskOfOptions.OptionConfigs
         public float min = 0f;
         public float max = 100f;
         public float increment = 1f;
-        public string formatString = "{0}";
     }
 }
