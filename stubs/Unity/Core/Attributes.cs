@@ -14,9 +14,4 @@ namespace UnityEngine
 
         public int order { get; }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class SerializeField : Attribute
-    {
-    }
 }

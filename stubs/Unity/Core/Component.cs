@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine.Component and Behaviour: a part attached to a GameObject.
-using System;
-
 namespace UnityEngine
 {
     public partial class Component : Object
@@ -25,11 +23,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return go.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return go.GetComponent(type);
         }
 
         public T[] GetComponents<T>()

@@ -9,34 +9,15 @@ namespace UnityEngine
     {
     }
 
-    public sealed partial class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
-        }
-    }
-
-    public sealed partial class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed partial class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public sealed partial class Coroutine : YieldInstruction
     {
-        internal enum Wait { Frame, Seconds, EndOfFrame, Fixed, Routine }
+        internal enum Wait { Frame, Routine }
 
         static readonly List<Coroutine> running = new List<Coroutine>();
         internal MonoBehaviour owner;
         internal IEnumerator routine;
         internal bool done;
         Wait wait;
-        double until;
         int frame;
         Coroutine inner;
 
@@ -46,13 +27,6 @@ namespace UnityEngine
             running.Add(c);
             c.Advance();
             return c;
-        }
-
-        internal static void StopWhere(Predicate<Coroutine> match)
-        {
-            foreach (var c in running)
-                if (match(c))
-                    c.done = true;
         }
 
         internal static void Clear()
@@ -79,16 +53,7 @@ namespace UnityEngine
             var y = routine.Current;
             wait = Wait.Frame;
             frame = Time.frameCount;
-            if (y is WaitForSeconds w)
-            {
-                wait = Wait.Seconds;
-                until = Time.timeExact + w.seconds;
-            }
-            else if (y is WaitForEndOfFrame)
-                wait = Wait.EndOfFrame;
-            else if (y is WaitForFixedUpdate)
-                wait = Wait.Fixed;
-            else if (y is Coroutine c)
+            if (y is Coroutine c)
             {
                 wait = Wait.Routine;
                 inner = c;
@@ -100,8 +65,8 @@ namespace UnityEngine
             }
         }
 
-        // Resumes the coroutines whose wait ends in this phase of the frame.
-        internal static void Step(Wait phase)
+        // Resumes the coroutines whose wait ends in this frame.
+        internal static void Step()
         {
             foreach (var c in running.ToArray())
             {
@@ -112,19 +77,7 @@ namespace UnityEngine
                     c.done = true;
                     continue;
                 }
-                bool ready;
-                switch (c.wait)
-                {
-                    case Wait.Seconds:
-                        ready = phase == Wait.Frame && Time.timeExact >= c.until - 1e-5;
-                        break;
-                    case Wait.Routine:
-                        ready = phase == Wait.Frame && (c.inner == null || c.inner.done);
-                        break;
-                    default:
-                        ready = phase == c.wait && (c.wait != Wait.Frame || Time.frameCount > c.frame);
-                        break;
-                }
+                bool ready = c.wait == Wait.Routine ? c.inner == null || c.inner.done : Time.frameCount > c.frame;
                 if (ready)
                     c.Advance();
             }

@@ -43,7 +43,6 @@ namespace UnityEngine
                     try
                     {
                         Broadcast("FixedUpdate");
-                        Coroutine.Step(Coroutine.Wait.Fixed);
                     }
                     finally
                     {
@@ -52,9 +51,8 @@ namespace UnityEngine
                 }
                 RunStarts();
                 Broadcast("Update");
-                Coroutine.Step(Coroutine.Wait.Frame);
+                Coroutine.Step();
                 Broadcast("LateUpdate");
-                Coroutine.Step(Coroutine.Wait.EndOfFrame);
                 FlushDestroyed();
             }
             finally

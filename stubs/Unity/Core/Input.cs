@@ -10,7 +10,7 @@ namespace UnityEngine
         static HashSet<KeyCode> current = new HashSet<KeyCode>();
         static HashSet<KeyCode> previous = new HashSet<KeyCode>();
 
-        // host control: the key is down during the next frame only (GetKeyDown there, GetKeyUp in the one after).
+        // host control: the key is down during the next frame only (GetKeyDown there).
         public static void Press(KeyCode key)
         {
             pressOnce.Add(key);
@@ -33,11 +33,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key)
         {
             return current.Contains(key) && !previous.Contains(key);
-        }
-
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return !current.Contains(key) && previous.Contains(key);
         }
 
         internal static void BeginFrame()

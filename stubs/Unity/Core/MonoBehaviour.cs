@@ -33,15 +33,5 @@ namespace UnityEngine
             if (routine != null)
                 routine.done = true;
         }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Coroutine.StopWhere(c => c.owner == this && c.routine == routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            Coroutine.StopWhere(c => c.owner == this);
-        }
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; set; }
     }
 
     public partial class Collider : Component
@@ -38,7 +37,6 @@ namespace UnityEngine
     public partial class Collision
     {
         public Collider collider { get; set; }
-        public GameObject gameObject => collider ? collider.gameObject : null;
     }
 
     public static partial class Physics

@@ -66,11 +66,6 @@ namespace UnityEngine
                 pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
         }
@@ -117,14 +112,6 @@ namespace UnityEngine
             name = shader ? shader.name : "";
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            color = source.color;
-            name = source.name;
-        }
-
         public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 }

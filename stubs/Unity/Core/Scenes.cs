@@ -23,7 +23,6 @@ namespace UnityEngine.SceneManagement
 
         internal int Handle => handle;
         public string name => SceneManager.Info(handle)?.name;
-        public int buildIndex => SceneManager.Info(handle)?.buildIndex ?? -1;
         public bool isLoaded => SceneManager.Info(handle) != null;
 
         public bool IsValid()

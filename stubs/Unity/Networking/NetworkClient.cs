@@ -25,13 +25,6 @@ namespace UnityEngine.Networking
         public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
 
         public bool Send(short msgType, MessageBase msg) => isConnected && connection.Send(msgType, msg);
-
-        /// <summary>Leaves the server: both ends of the connection close. // host control</summary>
-        public void Disconnect()
-        {
-            if (connection != null) connection.Disconnect();
-            allClients.Remove(this);
-        }
     }
 
     public static partial class ClientScene

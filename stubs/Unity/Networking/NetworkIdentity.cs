@@ -39,7 +39,6 @@ namespace UnityEngine.Networking
         /// <summary>Server side of the connection that owns this object (set by AddPlayerForConnection).</summary>
         public NetworkConnection connectionToClient { get; set; }
         public bool isServer => NetworkServer.active && rawId.Value != 0;
-        public bool isClient => NetworkClient.active;
         public bool isLocalPlayer => connectionToClient != null && connectionToClient == NetworkServer.localConnection;
         public bool hasAuthority => connectionToClient == null ? isServer : isLocalPlayer;
 
@@ -60,9 +59,5 @@ namespace UnityEngine.Networking
             identity && identity.gameObject == gameObject ? identity : identity = NetworkIdentity.Of(gameObject);
         public NetworkInstanceId netId => networkIdentity.netId;
         public NetworkConnection connectionToClient => networkIdentity.connectionToClient;
-        public bool isServer => networkIdentity.isServer;
-        public bool isClient => networkIdentity.isClient;
-        public bool isLocalPlayer => networkIdentity.isLocalPlayer;
-        public bool hasAuthority => networkIdentity.hasAuthority;
     }
 }

@@ -102,13 +102,5 @@ namespace UnityEngine.Networking
             connectionList.Remove(conn);
             if (conn == localConnection) localConnection = null;
         }
-
-        /// <summary>Stops hosting: every connection is dropped and the server goes inactive. // host control</summary>
-        public static void Shutdown()
-        {
-            foreach (var connection in connectionList.ToArray()) connection.Disconnect();
-            localClient = null;
-            active = false;
-        }
     }
 }

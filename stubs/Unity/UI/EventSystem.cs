@@ -23,12 +23,10 @@ namespace UnityEngine.EventSystems
 
     public interface IPointerEnterHandler : IEventSystemHandler
     {
-        void OnPointerEnter(PointerEventData eventData);
     }
 
     public interface IPointerExitHandler : IEventSystemHandler
     {
-        void OnPointerExit(PointerEventData eventData);
     }
 
     public interface ISelectHandler : IEventSystemHandler
@@ -48,7 +46,6 @@ namespace UnityEngine.EventSystems
 
     public interface ISubmitHandler : IEventSystemHandler
     {
-        void OnSubmit(BaseEventData eventData);
     }
 
     public partial class BaseEventData
@@ -59,7 +56,6 @@ namespace UnityEngine.EventSystems
         }
 
         public EventSystem currentInputModule { get; }
-        public GameObject selectedObject => currentInputModule ? currentInputModule.currentSelectedGameObject : null;
     }
 
     public partial class PointerEventData : BaseEventData

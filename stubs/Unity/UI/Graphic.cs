@@ -65,9 +65,6 @@ namespace UnityEngine.UI
         readonly List<Color> colors = new List<Color>();
         readonly List<int> indices = new List<int>();
 
-        public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
-
         public void Clear()
         {
             positions.Clear();

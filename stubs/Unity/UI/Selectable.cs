@@ -91,11 +91,6 @@ namespace UnityEngine.UI
                 Press();
         }
 
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Press();
-        }
-
         void Press()
         {
             if (IsActive() && IsInteractable())
