@@ -7,7 +7,6 @@ namespace RiskOfOptions
     public static partial class ModSettingsManager
     {
         static readonly Dictionary<string, List<BaseOption>> options = new Dictionary<string, List<BaseOption>>();
-        static readonly Dictionary<string, string> descriptions = new Dictionary<string, string>();
 
         static ModSettingsManager()
         {
@@ -22,9 +21,9 @@ namespace RiskOfOptions
             list.Add(option);
         }
 
+        // The description shows only in the options menu, which nothing in the stand-in reads.
         public static void SetModDescription(string description, string modGuid, string modName)
         {
-            descriptions[modGuid] = description;
         }
 
         // host control: the mod's options in the order they were added (empty when the mod added none).
@@ -37,7 +36,6 @@ namespace RiskOfOptions
         public static void Reset()
         {
             options.Clear();
-            descriptions.Clear();
         }
     }
 }
