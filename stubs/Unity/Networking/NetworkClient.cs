@@ -26,7 +26,7 @@ namespace UnityEngine.Networking
 
         public bool Send(short msgType, MessageBase msg) => isConnected && connection.Send(msgType, msg);
 
-        /// <summary>Leaves the server: both ends of the connection close. // host control</summary>
+        /// <summary>Leaves the server: both ends of the connection close.</summary>
         public void Disconnect()
         {
             if (connection != null) connection.Disconnect();
