@@ -314,7 +314,7 @@ namespace ArenaPvP
         void Update()
         {
             // The bot methods are the server's, so only the host of an Arena run gets the entry.
-            var open = NetworkServer.active && Plugin.Active && ArenaBots.Instance
+            var open = NetworkServer.active && Plugin.Active
                 ? PauseScreenController.instancesList.FirstOrDefault(p => p && p.mainPanel) : null;
             if (open != screen)
             {
@@ -322,7 +322,7 @@ namespace ArenaPvP
                 if (screen) Button(screen.mainPanel, "Arena bots", () => { if (!panel) Open(); });
             }
             // The panel sits under the pause screen, so closing the pause menu closes it too.
-            if (!panel || !ArenaBots.Instance) return;
+            if (!panel) return;
             survivor.text = ArenaBots.Instance.SelectionName;
             status.text = ArenaBots.Instance.Status;
         }

@@ -62,6 +62,25 @@ namespace RoR2.UI
                 go.AddComponent(type);
             return go;
         }
+
+        // A button with its image (on a new or an existing UI object).
+        internal static MPButton Button(GameObject go)
+        {
+            go.AddComponent(typeof(RectTransform));
+            go.AddComponent<Image>();
+            var button = go.AddComponent<MPButton>();
+            button.targetGraphic = go.GetComponent<Image>();
+            return button;
+        }
+
+        // A text label in the game's font.
+        internal static TMP_Text Label(Transform parent, string name, string text)
+        {
+            var label = Child(name, parent, typeof(HGTextMeshProUGUI)).GetComponent<HGTextMeshProUGUI>();
+            label.font = HGTextMeshProUGUI.defaultLanguageFont;
+            label.text = text;
+            return label;
+        }
     }
 
     public partial class ObjectivePanelController : MonoBehaviour
@@ -108,13 +127,9 @@ namespace RoR2.UI
 
         static void Entry(Transform panel, string text, UnityEngine.Events.UnityAction click)
         {
-            var go = HUD.Child(text, panel, typeof(Image));
-            var button = go.AddComponent<MPButton>();
-            button.targetGraphic = go.GetComponent<Image>();
+            var button = HUD.Button(HUD.Child(text, panel));
             button.onClick.AddListener(click);
-            var label = HUD.Child("Label", go.transform, typeof(HGTextMeshProUGUI)).GetComponent<HGTextMeshProUGUI>();
-            label.font = HGTextMeshProUGUI.defaultLanguageFont;
-            label.text = text;
+            HUD.Label(button.transform, "Label", text);
         }
 
         void OnEnable()

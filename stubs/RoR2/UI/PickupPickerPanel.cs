@@ -98,38 +98,21 @@ namespace RoR2.UI
             var root = new GameObject("PickupPickerPanel", typeof(RectTransform), typeof(Canvas), typeof(MPEventSystemProvider));
             root.isAssetRoot = true;
             var panel = root.AddComponent<PickupPickerPanel>();
-            panel.headerLabel = Label(root.transform, "Header", "");
+            panel.headerLabel = HUD.Label(root.transform, "Header", "");
             var grid = HUD.Child("ButtonContainer", root.transform, typeof(GridLayoutGroup));
             panel.buttonContainer = (RectTransform)grid.transform;
             panel.gridlayoutGroup = grid.GetComponent<GridLayoutGroup>();
             panel.gridlayoutGroup.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             panel.gridlayoutGroup.constraintCount = 5;
-            panel.cancelButton = Button(HUD.Child("CancelButton", root.transform));
-            Label(panel.cancelButton.transform, "Label", "Cancel");
+            panel.cancelButton = HUD.Button(HUD.Child("CancelButton", root.transform));
+            HUD.Label(panel.cancelButton.transform, "Label", "Cancel");
             var buttonPrefab = new GameObject("PickupButton");
             buttonPrefab.isAssetRoot = true;
-            Button(buttonPrefab);
+            HUD.Button(buttonPrefab);
             HUD.Child("Icon", buttonPrefab.transform, typeof(Image));
-            Label(buttonPrefab.transform, "Label", "");
+            HUD.Label(buttonPrefab.transform, "Label", "");
             panel.buttonPrefab = buttonPrefab;
             return root;
-        }
-
-        static MPButton Button(GameObject go)
-        {
-            go.AddComponent(typeof(RectTransform));
-            go.AddComponent<Image>();
-            var button = go.AddComponent<MPButton>();
-            button.targetGraphic = go.GetComponent<Image>();
-            return button;
-        }
-
-        static TMP_Text Label(Transform parent, string name, string text)
-        {
-            var label = HUD.Child(name, parent, typeof(HGTextMeshProUGUI)).GetComponent<HGTextMeshProUGUI>();
-            label.font = HGTextMeshProUGUI.defaultLanguageFont;
-            label.text = text;
-            return label;
         }
     }
 }
