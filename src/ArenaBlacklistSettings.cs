@@ -195,7 +195,7 @@ internal sealed class ArenaBlacklistSettings : MonoBehaviour {
     /// <summary>
     /// The counts are clamped at zero so that a count reset elsewhere cannot go negative.
     /// </summary>
-    void OnDestroy(){if(eventSystem){eventSystem.SetSelectedGameObject(previousSelection?previousSelection:null);eventSystem.cursorOpenerCount=Math.Max(0,eventSystem.cursorOpenerCount-1);eventSystem.cursorOpenerForGamepadCount=Math.Max(0,eventSystem.cursorOpenerForGamepadCount-1);}if(instance==this)instance=null;}
+    void OnDestroy(){if(eventSystem){if(instance==this)eventSystem.SetSelectedGameObject(previousSelection?previousSelection:null);else if(instance)instance.previousSelection=previousSelection;eventSystem.cursorOpenerCount=Math.Max(0,eventSystem.cursorOpenerCount-1);eventSystem.cursorOpenerForGamepadCount=Math.Max(0,eventSystem.cursorOpenerForGamepadCount-1);}if(instance==this)instance=null;}
     TMP_Text Label(Transform parent,string text,int size){var label=ArenaStyle.Label(parent,"Label",font,size,TextAlignmentOptions.Center);label.text=text;return label;}
     MPButton Button(Transform parent,string text,UnityAction action){
         var button=new GameObject(text,typeof(RectTransform),typeof(Image));button.transform.SetParent(parent,false);button.GetComponent<Image>().color=new Color(.18f,.22f,.25f,.65f);ArenaStyle.Border(button,new Color(.8f,.9f,.9f),1);

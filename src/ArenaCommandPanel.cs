@@ -33,8 +33,8 @@ namespace ArenaPvP
 
         internal MPButton[] Populate(PickupPickerController.Option[] options)
         {
-            // Hide the previous rows so they never show alongside the new ones.
-            foreach (Transform child in buttonContainer) child.gameObject.SetActive(false);
+            // Hide the previous rows so they never show alongside the new ones, then release them.
+            foreach (Transform child in buttonContainer) { child.gameObject.SetActive(false); Destroy(child.gameObject); }
             var buttons = new MPButton[options.Length];
             for (int i = 0; i < options.Length; i++)
             {

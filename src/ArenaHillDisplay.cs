@@ -188,7 +188,7 @@ namespace ArenaPvP
             // This is the move time still left, counted down locally and frozen once finished.
             // Example: 3 s remaining at receipt and 1 s elapsed gives 2.
             float moveAge = Mathf.Max(0, hill.MoveRemaining - (view.Finished ? 0 : Time.unscaledTime - receivedAt));
-            status.text = view.Finished ? view.Result : !hill.Ready ? "Locating a clear focus position…" : view.Warmup > 0 ? "Warmup · capture starts when the match begins" : hill.MoveRemaining > 0 ? "Void Focus relocating" : hill.Contested ? "CONTESTED · charging paused" : "Hold the Void Focus · " + hill.Target + " full charges to win";
+            status.text = view.Finished ? view.Result : !hill.Ready ? "Locating a clear focus position…" : view.Warmup > 0 ? "Warmup · capture starts when the match begins" : moveAge > 0 ? "Void Focus relocating" : hill.Contested ? "CONTESTED · charging paused" : "Hold the Void Focus · " + hill.Target + " full charges to win";
             // The bar keeps updating while the focus position is unresolved. The world visual
             // waits for it.
             if (!hill.Ready) return;
@@ -252,11 +252,11 @@ namespace ArenaPvP
 			float travel = (hill.MoveRemaining > 0 ? 1 - moveAge / Mathf.Max(0.01f, hill.MoveDuration) : 1);
             // Phase indices match LoadAnimationNames: 0 idle, 1 unburrow for the first 20%, 2
             // travel, 3 burrow for the last 20%.
-            Animate(hill.MoveRemaining <= 0 ? 0 : travel < .2f ? 1 : travel < .8f ? 2 : 3);
+            Animate(moveAge <= 0 ? 0 : travel < .2f ? 1 : travel < .8f ? 2 : 3);
 			// Eased slide between positions with a sine hop peaking 14 units high at mid-move.
 			focusRoot.transform.position = Vector3.Lerp(hill.From, hill.To, Mathf.SmoothStep(0, 1, travel)) + Vector3.up * (hill.MoveRemaining > 0 ? Mathf.Sin(travel * Mathf.PI) * 14 : 0);
             // The ring shows only at rest and is rebuilt only when the destination changes.
-            ring.enabled = hill.MoveRemaining <= 0;
+            ring.enabled = moveAge <= 0;
 			if (ring.enabled && drawnLocation != hill.To)
 			{
 				drawnLocation = hill.To;
@@ -280,7 +280,7 @@ namespace ArenaPvP
             // Contested wins over charge lead; an exact tie shows purple.
             var color = hill.Contested ? Color.yellow : hill.RedCharge > hill.BlueCharge ? ArenaTeams.SideColor(0) : hill.BlueCharge > hill.RedCharge ? ArenaTeams.SideColor(1) : new Color(.7f, .4f, 1);
 			ring.startColor = ring.endColor = color;
-			focusLabel.text = "VOID FOCUS\n<color=#E63847>RED " + $"{hill.RedCharge * 100:0}%</color>   <color=#3891F2>BLUE " + $"{hill.BlueCharge * 100:0}%</color>" + (hill.MoveRemaining > 0 ? "\nRELOCATING" : hill.Contested ? "\nCONTESTED" : "");
+			focusLabel.text = "VOID FOCUS\n<color=#E63847>RED " + $"{hill.RedCharge * 100:0}%</color>   <color=#3891F2>BLUE " + $"{hill.BlueCharge * 100:0}%</color>" + (moveAge > 0 ? "\nRELOCATING" : hill.Contested ? "\nCONTESTED" : "");
 			focusLabel.gameObject.SetActive(visible);
 			// Billboards the label to face the camera.
 			if (user && user.localUser != null && user.localUser.cameraRigController) focusLabel.transform.rotation = user.localUser.cameraRigController.transform.rotation;

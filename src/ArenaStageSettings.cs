@@ -269,7 +269,9 @@ namespace ArenaPvP
 		{
 			if (eventSystem)
 			{
-				eventSystem.SetSelectedGameObject(previousSelection ? previousSelection : null);
+				// A menu opened in our place owns the selection now and restores ours when it closes.
+				if (instance == this) eventSystem.SetSelectedGameObject(previousSelection ? previousSelection : null);
+				else if (instance) instance.previousSelection = previousSelection;
 				eventSystem.cursorOpenerCount = Math.Max(0, eventSystem.cursorOpenerCount - 1);
 				eventSystem.cursorOpenerForGamepadCount = Math.Max(0, eventSystem.cursorOpenerForGamepadCount - 1);
 			}

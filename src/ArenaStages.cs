@@ -9,13 +9,13 @@ namespace ArenaPvP
 	{
 		/// <summary>
 		/// Null scenes fail through Unity's object truth test, as do offline scenes and scenes that
-		/// suppress player entry; only these four scene types count as playable.
+		/// suppress player entry; only stages and intermissions count as playable.
 		/// </summary>
 		internal static bool Playable(SceneDef scene) =>
 			scene &&
 			!scene.isOfflineScene &&
 			!scene.suppressPlayerEntry &&
-			(scene.sceneType == SceneType.Stage || scene.sceneType == SceneType.Intermission || scene.sceneType == SceneType.UI || scene.sceneType == SceneType.Intro);
+			(scene.sceneType == SceneType.Stage || scene.sceneType == SceneType.Intermission);
 
 		internal static SceneDef[] All()
 		{

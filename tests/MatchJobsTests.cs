@@ -167,6 +167,13 @@ namespace ArenaPvP.Tests
             Assert.Contains((side == 0 ? "Red" : "Blue") + " team charged the Void Focus!", log);
             Assert.Contains("YOU · " + (side == 0 ? "RED" : "BLUE") + "   50%   1/2", log);
             Assert.NotEqual(first, Match.Hill.View(Match.Rules).To);
+            // While no new view arrives, the display counts the move down itself and shows the
+            // focus at rest once it ends.
+            Match.enabled = false;
+            screen = ExampleHost.Run("wait 3", "screen");
+            Match.enabled = true;
+            Assert.Contains("Hold the Void Focus", screen);
+            Assert.True(Object.FindObjectsOfType<LineRenderer>().Single(r => r.name == "Capture boundary").enabled);
             log = ExampleHost.Run("wait 2.5", "goto Alice VOID FOCUS", "wait 5.5");
             Assert.Contains("[Chat] ARENA " + (side == 0 ? "Red" : "Blue") + " team won!", log);
         }

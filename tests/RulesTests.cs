@@ -22,6 +22,13 @@ namespace ArenaPvP.Tests
             int count = 0;
             Assert.Equal(7, MapVotingRules.Select(maps, new[] { 7, 3 }, n => { count = n; return n - 1; }));
             Assert.Equal(2, count);
+            // Menu and intro scenes never count as playable maps.
+            foreach (var type in new[] { RoR2.SceneType.UI, RoR2.SceneType.Intro })
+            {
+                var scene = UnityEngine.ScriptableObject.CreateInstance<RoR2.SceneDef>();
+                scene.sceneType = type;
+                Assert.False(ArenaStages.Playable(scene));
+            }
         }
 
         // ---- Respawn gate (J14) ----
