@@ -62,7 +62,7 @@ internal sealed class ItemPool {
             }
             PickupIndex pickup = PickupCatalog.FindPickupIndex(def.itemIndex);
             // A bucket can end up empty here. Pick skips buckets with no eligible member.
-            if ((int)pickup.value >= 0) bucket.Items.Add((int)pickup.value);
+            if (pickup.value >= 0) bucket.Items.Add(pickup.value);
         }
         if (settings.IncludeEquipment) {
             Bucket equipmentBucket = new Bucket { Weight = 5 };
@@ -75,7 +75,7 @@ internal sealed class ItemPool {
                 if (def.requiredExpansion && !run.IsExpansionEnabled(def.requiredExpansion)) continue;
                 if (def.isLunar && !settings.IncludeLunar) continue;
                 PickupIndex pickup = PickupCatalog.FindPickupIndex(def.equipmentIndex);
-                if ((int)pickup.value >= 0) equipmentBucket.Items.Add((int)pickup.value);
+                if (pickup.value >= 0) equipmentBucket.Items.Add(pickup.value);
             }
             if (equipmentBucket.Items.Count > 0) buckets.Add(equipmentBucket);
         }
@@ -158,16 +158,16 @@ internal sealed class ItemPool {
         int leaving = pickup == releasing ? 1 : 0;
         if (item) {
             if (!itemLimits.CanGrant(item.name, inventory.GetItemCountTotal(item.itemIndex) - leaving)) return false;
-            ItemIndex source = ContagiousItemManager.GetTransformedItemIndex(item.itemIndex);
+            ItemIndex holder = ContagiousItemManager.GetTransformedItemIndex(item.itemIndex);
             // A corrupted copy counts against the item that currently holds it.
-            if (source == ItemIndex.None || inventory.GetItemCountTotal(source) == 0) source = item.itemIndex;
-            ItemDef sourceDef = ItemCatalog.GetItemDef(source);
-            if (!sourceDef || itemLimits.Limit(sourceDef.name) < 0) return true;
-            long sourceCount = inventory.GetItemCountTotal(source);
+            if (holder == ItemIndex.None || inventory.GetItemCountTotal(holder) == 0) holder = item.itemIndex;
+            ItemDef holderDef = ItemCatalog.GetItemDef(holder);
+            if (!holderDef || itemLimits.Limit(holderDef.name) < 0) return true;
+            long familyCount = inventory.GetItemCountTotal(holder);
             // The held item and every item that corrupts into it share one limit. With a limit of
             // 2, one void copy plus one source copy counts as 2.
-            if (corruptionSources.TryGetValue(source, out ItemIndex[] sources)) foreach (ItemIndex corrupted in sources) sourceCount += inventory.GetItemCountTotal(corrupted);
-            return itemLimits.CanGrant(sourceDef.name, sourceCount - leaving);
+            if (corruptionSources.TryGetValue(holder, out ItemIndex[] sources)) foreach (ItemIndex original in sources) familyCount += inventory.GetItemCountTotal(original);
+            return itemLimits.CanGrant(holderDef.name, familyCount - leaving);
         }
         EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(def.equipmentIndex); if (!equipment) return false;
         int owned = 0;
@@ -181,7 +181,7 @@ internal sealed class ItemPool {
     }
     internal static int ExactTier(int pickup) {
         PickupDef def = PickupCatalog.GetPickupDef(new PickupIndex(pickup));
-        if (def != null && (int)def.equipmentIndex != -1) {
+        if (def != null && def.equipmentIndex != EquipmentIndex.None) {
             EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(def.equipmentIndex);
             // Equipment tiers sit above every item tier as int.MaxValue and int.MaxValue - 1, and
             // TierName maps them back. -1 means no tier.
@@ -211,7 +211,7 @@ internal sealed class ItemPool {
     internal static EssenceKind Category(int pickup) {
         // Pickups with no definition, or no item definition, fall into the Expansion category.
         PickupDef def = PickupCatalog.GetPickupDef(new PickupIndex(pickup)); if (def == null) return EssenceKind.Expansion;
-        if ((int)def.equipmentIndex != -1) return EssenceKind.Equipment;
+        if (def.equipmentIndex != EquipmentIndex.None) return EssenceKind.Equipment;
         ItemDef item = ItemCatalog.GetItemDef(def.itemIndex); if (!item) return EssenceKind.Expansion;
         return item.tier == ItemTier.Tier1 ? EssenceKind.White : item.tier == ItemTier.Tier2 ? EssenceKind.Green : item.tier == ItemTier.Tier3 ? EssenceKind.Red : item.tier == ItemTier.Lunar ? EssenceKind.Lunar : item.tier == ItemTier.VoidTier1 || item.tier == ItemTier.VoidTier2 || item.tier == ItemTier.VoidTier3 || item.tier == ItemTier.VoidBoss ? EssenceKind.Void : item.tier == ItemTier.Boss ? EssenceKind.Boss : EssenceKind.Expansion;
     }
