@@ -37,8 +37,7 @@ namespace ArenaPvP {
             found = inventory.activeEquipmentLocation;
             if (inventory.GetEquipment(found).equipmentIndex == equipment) return true;
             foreach (EquipmentLocation candidate in Locations(inventory)) {
-                EquipmentLocation check = candidate;
-                if (inventory.GetEquipment(check).equipmentIndex == equipment) { found = check; return true; }
+                if (inventory.GetEquipment(candidate).equipmentIndex == equipment) { found = candidate; return true; }
             }
             return false;
         }

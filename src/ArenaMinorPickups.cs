@@ -55,7 +55,7 @@ namespace ArenaPvP
             // ownerInformation is false and the owner is passed as -1.
             if (!antler) antler = __instance.transform.root.GetComponentInChildren<ElusiveAntlersPickup>();
             bool ownerInformation = antler && antler.ownerBody && antler.ownerBody.teamComponent;
-            var owner = ownerInformation ? antler.ownerBody.teamComponent.teamIndex : (TeamIndex)(-1);
+            var owner = ownerInformation ? antler.ownerBody.teamComponent.teamIndex : TeamIndex.None;
             var team = body.teamComponent.teamIndex;
             if (!MinorPickupRules.CanCollect(ownerInformation, (int)owner, (int)filter.teamIndex, (int)team, filter.teamIndex == TeamIndex.Player, ArenaTeams.IsArenaTeam(team))) return false;
 
