@@ -60,15 +60,15 @@ namespace ArenaPvP
                 setVisible = universeType.GetMethod("SetVisible", BindingFlags.Public | BindingFlags.Static,
                     null, new[] { typeof(bool) }, null);
                 keyBindings = pluginType.GetField("KeyBinds", BindingFlags.Public | BindingFlags.Static);
-                var keys = keyBindings?.FieldType.GetGenericArguments();
+                var typeArguments = keyBindings?.FieldType.GetGenericArguments();
                 // KeyBinds must be an enum-keyed dictionary. Its value type is also the parameter
                 // type looked up for GetKeyPressed.
-                if (keys == null || keys.Length != 2 || !keys[0].IsEnum ||
+                if (typeArguments == null || typeArguments.Length != 2 || !typeArguments[0].IsEnum ||
                     !typeof(IDictionary).IsAssignableFrom(keyBindings.FieldType))
                     throw new InvalidOperationException("Unverified public keybind contract.");
-                menuKey = Enum.Parse(keys[0], "OpenMenu");
+                menuKey = Enum.Parse(typeArguments[0], "OpenMenu");
                 getKeyPressed = pluginType.GetMethod("GetKeyPressed", BindingFlags.Public | BindingFlags.Static,
-                    null, new[] { keys[1] }, null);
+                    null, new[] { typeArguments[1] }, null);
                 // Every signature is checked before patching, so a partial API never leaves a
                 // patch installed.
                 if (runStarted == null || runStarted.ReturnType != typeof(void) || isReady == null || isReady.ReturnType != typeof(bool) ||

@@ -135,9 +135,9 @@ namespace ArenaPvP
                 if (!Plugin.Active) return false;
                 var sceneDef = SceneCatalog.GetSceneDefForCurrentScene();
                 // Falls back to the Unity scene name when the scene has no SceneDef.
-                var minimap = sceneDef ? sceneDef.baseSceneName : SceneManager.GetActiveScene().name;
-                return minimap == "arena" || minimap == "voidstage"
-                    || minimap == "voidraid";
+                var sceneName = sceneDef ? sceneDef.baseSceneName : SceneManager.GetActiveScene().name;
+                return sceneName == "arena" || sceneName == "voidstage"
+                    || sceneName == "voidraid";
             }
         }
         /// <summary>

@@ -115,9 +115,9 @@ namespace ArenaPvP {
 		internal bool SetVote(T player, uint round, bool support, bool restart = false) {
 			if (!Open || round != Round || !eligible.Contains(player)) return false;
 			var target = restart ? restartVotes : votes;
-			var old = restart ? votes : restartVotes;
+			var other = restart ? votes : restartVotes;
 			bool changed = support ? target.Add(player) : target.Remove(player);
-			if (support) changed |= old.Remove(player);
+			if (support) changed |= other.Remove(player);
 			return changed;
 		}
 		internal void Close() {

@@ -10,11 +10,11 @@ namespace ArenaPvP
         {
             if (eligible.Length == 0) return -1;
             var ordered = (int[])eligible.Clone();
-            var natural = Array.IndexOf(ordered, defaultMap);
+            var defaultIndex = Array.IndexOf(ordered, defaultMap);
             // Moving the default map to the front makes it win a full tie, because tie index 0
             // picks the earliest leader. Example: eligible [3,5,7], default 7, no ballots gives
             // [7,5,3], all on 0 votes, so 7.
-            if (natural > 0) { var original = ordered[0]; ordered[0] = ordered[natural]; ordered[natural] = original; }
+            if (defaultIndex > 0) { var original = ordered[0]; ordered[0] = ordered[defaultIndex]; ordered[defaultIndex] = original; }
             return Select(ordered, ballots, _ => 0);
         }
 
