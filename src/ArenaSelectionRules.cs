@@ -6,10 +6,8 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using RoR2;
-using TeamCatalog = RoR2.TeamCatalog;
 using RoR2.UI;
 using R2API;
-using BaseConVar = BepInEx.Configuration.ConfigEntryBase;
 
 namespace ArenaPvP {
 	/// Tracks the validated presentation of the host-selected command choices.

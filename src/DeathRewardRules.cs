@@ -6,8 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using RoR2;
 using R2API;
-using TeamCatalog = RoR2.TeamCatalog;
-using BaseConVar = BepInEx.Configuration.ConfigEntryBase;
 
 namespace ArenaPvP {
     public struct DeathRewardPlan {
