@@ -111,7 +111,7 @@ namespace ArenaPvP
                     placementMode = DirectorPlacementRule.PlacementMode.Approximate,
                     position = origin, minDistance = 8f, maxDistance = 45f,
                 };
-                var request = new DirectorSpawnRequest((SpawnCard)SpawnCard, placement, Run.instance.stageRng);
+                var request = new DirectorSpawnRequest(SpawnCard, placement, Run.instance.stageRng);
                 GameObject spawned = null;
                 // First try within 8 to 45 units of the origin, then any random node. Both need
                 // ground nodes.
@@ -291,8 +291,8 @@ namespace ArenaPvP
         {
             void Markup()
             {
-                var scrapper = GetComponent<GenericDisplayNameProvider>();
-                if (scrapper) scrapper.displayToken = "ARENA_PVP_SCRAPPER_NAME";
+                var nameProvider = GetComponent<GenericDisplayNameProvider>();
+                if (nameProvider) nameProvider.displayToken = "ARENA_PVP_SCRAPPER_NAME";
                 var picker = GetComponent<PickupPickerController>();
                 if (picker)
                 {
