@@ -221,9 +221,9 @@ namespace ArenaPvP
 		{
 			for (var i = 0; i < stages.Length; i++)
 			{
-				var enabled = blacklist ? bans.Any(n => ArenaStages.Matches(stages[i], n)) : ArenaStages.Matches(stages[i], chosen);
-				var cross = blacklist ? "FF9C85" : "A5FF7C";
-				captions[i].text = (enabled ? "<color=#" + cross + ">[X] " : "[ ] ") + Language.GetString(stages[i].nameToken) + (enabled ? "</color>" : "") + "\n<size=12>" + stages[i].cachedName + "</size>";
+				var ticked = blacklist ? bans.Any(n => ArenaStages.Matches(stages[i], n)) : ArenaStages.Matches(stages[i], chosen);
+				var tickColor = blacklist ? "FF9C85" : "A5FF7C";
+				captions[i].text = (ticked ? "<color=#" + tickColor + ">[X] " : "[ ] ") + Language.GetString(stages[i].nameToken) + (ticked ? "</color>" : "") + "\n<size=12>" + stages[i].cachedName + "</size>";
 			}
 		}
 
