@@ -91,9 +91,9 @@ namespace ArenaPvP
                         // Server and client resolve network ids through different lookups.
                         var server = NetworkServer.active;
                         var id = new NetworkInstanceId(view.MasterId);
-                        var gameObject = server ? NetworkServer.FindLocalObject(id)
+                        var masterObject = server ? NetworkServer.FindLocalObject(id)
                             : ClientScene.FindLocalObject(id);
-                        var master = gameObject ? gameObject.GetComponent<CharacterMaster>() : null;
+                        var master = masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
                         // If the master is not yet known locally, the row is skipped and retried
                         // on the next refresh.
                         if (!master || !master.inventory) continue;
