@@ -75,7 +75,7 @@ internal sealed class ArenaBlacklistSettings : MonoBehaviour {
             if(string.IsNullOrWhiteSpace(translated)||translated==token)translated=name;
             // LevelBonus and UseAmbientLevel are reserved: they always display Off and ignore
             // every edit.
-            found.Add(new Entry{Name=name,Title=translated,Pickup=pickup.value,Category=equipment?(equipmentDef.isLunar?3:5):(int)ItemPool.Category(pickup.value),Internal=item&&(item.hidden||item.tier==ItemTier.NoTier),Reserved=!equipment&&(name=="LevelBonus"||name=="UseAmbientLevel")});
+            found.Add(new Entry{Name=name,Title=translated,Pickup=pickup.value,Category=equipment?(int)(equipmentDef.isLunar?EssenceKind.Lunar:EssenceKind.Equipment):(int)ItemPool.Category(pickup.value),Internal=item&&(item.hidden||item.tier==ItemTier.NoTier),Reserved=!equipment&&(name=="LevelBonus"||name=="UseAmbientLevel")});
         }
         // Non-internal entries sort before internal ones because false orders before true, then by
         // category, then by title ignoring case in the current culture.
@@ -136,7 +136,7 @@ internal sealed class ArenaBlacklistSettings : MonoBehaviour {
     bool MatchesFilter(Entry entry){
         // For equipment, filter 1 keeps category 5 (non-lunar) and filter 2 keeps category 3
         // (lunar), the same values assigned when the catalog is built.
-        if(filter==0)return true; if(equipment)return entry.Category==new[]{5,3}[filter-1];
+        if(filter==0)return true; if(equipment)return entry.Category==(int)new[]{EssenceKind.Equipment,EssenceKind.Lunar}[filter-1];
         // Index 0 is never read because filter 0 returns early. Filters 1 to 7 map to categories
         // 0, 1, 2, 3, 4, 6 and 7, matching White, Green, Red, Lunar, Void, Boss and Other in the
         // labels set by RefreshPage. Category 5 is never matched here.
