@@ -95,17 +95,17 @@ namespace ArenaPvP {
       if (NetworkServer.active && !serverRegistered) {
         NetworkServer.RegisterHandler(ChooseId, OnChoose);
         NetworkServer.RegisterHandler(ContinueVoteId, OnContinueVote);
-        NetworkServer.RegisterHandler(0x7002, ArenaLobby.ReceiveVote);
-        NetworkServer.RegisterHandler(0x7004, ArenaHostSettings.ReceiveRequest);
+        NetworkServer.RegisterHandler(ArenaLobby.VoteId, ArenaLobby.ReceiveVote);
+        NetworkServer.RegisterHandler(ArenaHostSettings.RequestId, ArenaHostSettings.ReceiveRequest);
         serverRegistered = true;
       } else if (!NetworkServer.active) serverRegistered = false;
       // HashSet.Add fails for clients that already have handlers, so each client registers them
       // exactly once.
       foreach (NetworkClient client in NetworkClient.allClients) if (client != null && registeredClients.Add(client)) {
         client.RegisterHandler(SnapshotId, OnSnapshot);
-        client.RegisterHandler(0x7003, ArenaLobby.ReceiveView);
+        client.RegisterHandler(ArenaLobby.LobbyId, ArenaLobby.ReceiveView);
         client.RegisterHandler(RosterId, OnRoster);
-        client.RegisterHandler(0x7005, ArenaHostSettings.ReceiveView);
+        client.RegisterHandler(ArenaHostSettings.ViewId, ArenaHostSettings.ReceiveView);
       }
       // Forgets clients that are gone, so a later client object gets its handlers registered
       // again.
@@ -249,14 +249,14 @@ namespace ArenaPvP {
       if (NetworkServer.active && serverRegistered) {
         NetworkServer.UnregisterHandler(ChooseId);
         NetworkServer.UnregisterHandler(ContinueVoteId);
-        NetworkServer.UnregisterHandler(0x7002);
-        NetworkServer.UnregisterHandler(0x7004);
+        NetworkServer.UnregisterHandler(ArenaLobby.VoteId);
+        NetworkServer.UnregisterHandler(ArenaHostSettings.RequestId);
       }
       foreach (var client in registeredClients) if (client != null) {
         client.UnregisterHandler(SnapshotId);
         client.UnregisterHandler(RosterId);
-        client.UnregisterHandler(0x7003);
-        client.UnregisterHandler(0x7005);
+        client.UnregisterHandler(ArenaLobby.LobbyId);
+        client.UnregisterHandler(ArenaHostSettings.ViewId);
       }
       registeredClients.Clear();
       serverRegistered = false;
