@@ -42,7 +42,7 @@ namespace ArenaPvP
 		{
             // Any other mode, a missing hill or an inactive plugin tears down all visuals and
             // releases the asset handles.
-            if (!Plugin.Active || next == null || next.Mode != 2 || next.Hill == null) { Clear(); return; }
+            if (!Plugin.Active || next == null || next.Mode != (int)ArenaMode.KOTH || next.Hill == null) { Clear(); return; }
             user = owner;
             // MoveRemaining is a snapshot, so the local clock restarts only when a new view object
             // arrives. Re-showing the same view keeps counting down.

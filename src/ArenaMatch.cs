@@ -261,7 +261,7 @@ namespace ArenaPvP
                 // some are spent. Credits are only used up when a reward is actually given.
                 if (player.CatchupRemaining > 0 && player.Master && player.Master.GetBody() &&
                     (Rules.Selection == ItemSelection.Random || player.IsBot ||
-                     player.Rewards.Count < 12) &&
+                     player.Rewards.Count < RewardQueue.MaximumPending) &&
                     GiveReward(player, false, "late join", true))
                     player.CatchupRemaining--;
                 if (timer.Elapsed.TotalMilliseconds >= 2.0) break;

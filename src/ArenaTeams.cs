@@ -84,7 +84,7 @@ namespace ArenaPvP {
             if (!Plugin.Active || !master) return -1;
             MatchView view = ArenaUI.Instance ? ArenaUI.Instance.CurrentMatch : null;
             bool usesSides = NetworkServer.active && ArenaMatch.Instance && ArenaMatch.Instance.Rules != null ? ArenaMatch.Instance.Rules.Mode != ArenaMode.FFA
-                : view != null && view.Mode != 0;
+                : view != null && view.Mode != (int)ArenaMode.FFA;
             if (!usesSides) return -1;
             // Only the first two slots count as sides.
             int index = slots.IndexOf(master.teamIndex); return index == 0 || index == 1 ? index : -1;
