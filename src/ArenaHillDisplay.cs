@@ -145,13 +145,13 @@ namespace ArenaPvP
         {
             var go = new GameObject(name, typeof(RectTransform), typeof(HGTextMeshProUGUI));
             go.transform.SetParent(parent, false);
-            var text = go.GetComponent<RectTransform>();
-			text.anchorMin = new Vector2(left, 1);
-			text.anchorMax = new Vector2(right, 1);
+            var rect = go.GetComponent<RectTransform>();
+			rect.anchorMin = new Vector2(left, 1);
+			rect.anchorMax = new Vector2(right, 1);
 			// Offsets count down from the panel top. For example, top 61 and height 20 span y −81
 			// to −61.
-			text.offsetMin = new Vector2(0, -top - height);
-			text.offsetMax = new Vector2(0, -top);
+			rect.offsetMin = new Vector2(0, -top - height);
+			rect.offsetMax = new Vector2(0, -top);
 			var label = go.GetComponent<HGTextMeshProUGUI>();
 			label.fontSize = 24;
 			label.fontStyle = FontStyles.Bold | FontStyles.Italic;
@@ -187,8 +187,8 @@ namespace ArenaPvP
             awayLabel.text = (side == 0 ? hill.BlueCaptures : hill.RedCaptures) + "/" + hill.Target + "   " + $"{(away * 100):0}%   " + (side == 0 ? "BLUE" : "RED");
             // This is the move time still left, counted down locally and frozen once finished.
             // Example: 3 s remaining at receipt and 1 s elapsed gives 2.
-            float moveAge = Mathf.Max(0, hill.MoveRemaining - (view.Finished ? 0 : Time.unscaledTime - receivedAt));
-            status.text = view.Finished ? view.Result : !hill.Ready ? "Locating a clear focus position…" : view.Warmup > 0 ? "Warmup · capture starts when the match begins" : moveAge > 0 ? "Void Focus relocating" : hill.Contested ? "CONTESTED · charging paused" : "Hold the Void Focus · " + hill.Target + " full charges to win";
+            float moveRemaining = Mathf.Max(0, hill.MoveRemaining - (view.Finished ? 0 : Time.unscaledTime - receivedAt));
+            status.text = view.Finished ? view.Result : !hill.Ready ? "Locating a clear focus position…" : view.Warmup > 0 ? "Warmup · capture starts when the match begins" : moveRemaining > 0 ? "Void Focus relocating" : hill.Contested ? "CONTESTED · charging paused" : "Hold the Void Focus · " + hill.Target + " full charges to win";
             // The bar keeps updating while the focus position is unresolved. The world visual
             // waits for it.
             if (!hill.Ready) return;
@@ -249,14 +249,14 @@ namespace ArenaPvP
 			}
 			// travel runs from 0 to 1 over the move; the 0.01 floor avoids dividing by zero.
 			// Example: duration 4 and 2 s left gives 0.5.
-			float travel = (hill.MoveRemaining > 0 ? 1 - moveAge / Mathf.Max(0.01f, hill.MoveDuration) : 1);
+			float travel = (hill.MoveRemaining > 0 ? 1 - moveRemaining / Mathf.Max(0.01f, hill.MoveDuration) : 1);
             // Phase indices match LoadAnimationNames: 0 idle, 1 unburrow for the first 20%, 2
             // travel, 3 burrow for the last 20%.
-            Animate(moveAge <= 0 ? 0 : travel < .2f ? 1 : travel < .8f ? 2 : 3);
+            Animate(moveRemaining <= 0 ? 0 : travel < .2f ? 1 : travel < .8f ? 2 : 3);
 			// Eased slide between positions with a sine hop peaking 14 units high at mid-move.
 			focusRoot.transform.position = Vector3.Lerp(hill.From, hill.To, Mathf.SmoothStep(0, 1, travel)) + Vector3.up * (hill.MoveRemaining > 0 ? Mathf.Sin(travel * Mathf.PI) * 14 : 0);
             // The ring shows only at rest and is rebuilt only when the destination changes.
-            ring.enabled = moveAge <= 0;
+            ring.enabled = moveRemaining <= 0;
 			if (ring.enabled && drawnLocation != hill.To)
 			{
 				drawnLocation = hill.To;
@@ -267,11 +267,10 @@ namespace ArenaPvP
 					float angle = index * Mathf.PI * 2 / (ring.positionCount - 1);
 					Vector3 point = hill.To + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * hill.Radius;
 					Vector3 start = point + Vector3.up * 8;
-					Vector3 down = Vector3.down;
 					float maxDistance = 18;
 					// Snaps each point to ground found between 8 above and 10 below the flat
 					// circle; otherwise the flat point stays.
-					if (Physics.Raycast(start, down, out var hit, maxDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+					if (Physics.Raycast(start, Vector3.down, out var hit, maxDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
 						point = hit.point;
 					// A small lift keeps the line from sinking into the ground surface.
 					ring.SetPosition(index, point + Vector3.up * 0.15f);
@@ -280,7 +279,7 @@ namespace ArenaPvP
             // Contested wins over charge lead; an exact tie shows purple.
             var color = hill.Contested ? Color.yellow : hill.RedCharge > hill.BlueCharge ? ArenaTeams.SideColor(0) : hill.BlueCharge > hill.RedCharge ? ArenaTeams.SideColor(1) : new Color(.7f, .4f, 1);
 			ring.startColor = ring.endColor = color;
-			focusLabel.text = "VOID FOCUS\n<color=#E63847>RED " + $"{hill.RedCharge * 100:0}%</color>   <color=#3891F2>BLUE " + $"{hill.BlueCharge * 100:0}%</color>" + (moveAge > 0 ? "\nRELOCATING" : hill.Contested ? "\nCONTESTED" : "");
+			focusLabel.text = "VOID FOCUS\n<color=#E63847>RED " + $"{hill.RedCharge * 100:0}%</color>   <color=#3891F2>BLUE " + $"{hill.BlueCharge * 100:0}%</color>" + (moveRemaining > 0 ? "\nRELOCATING" : hill.Contested ? "\nCONTESTED" : "");
 			focusLabel.gameObject.SetActive(visible);
 			// Billboards the label to face the camera.
 			if (user && user.localUser != null && user.localUser.cameraRigController) focusLabel.transform.rotation = user.localUser.cameraRigController.transform.rotation;

@@ -31,11 +31,11 @@ namespace ArenaPvP {
 		internal bool Prepare(Run run, ArenaMode nextMode) {
 			if (!Plugin.Active || !NetworkServer.active || pending || !run || !NetworkSession.instance)
 				return false;
-			var nextRun = GameModeCatalog.GetGameModePrefabComponent(run.gameModeIndex);
+			var runPrefab = GameModeCatalog.GetGameModePrefabComponent(run.gameModeIndex);
 			var currentMap = SceneCatalog.GetSceneDefForCurrentScene();
-			if (!nextRun || !currentMap) return false;
+			if (!runPrefab || !currentMap) return false;
 			book = new RuleBook(); book.Copy(run.ruleBook);
-			oldRun = run; prefab = nextRun; map = currentMap;
+			oldRun = run; prefab = runPrefab; map = currentMap;
 			mode = nextMode; pending = true; launching = false;
 			return true;
 		}

@@ -50,15 +50,15 @@ namespace ArenaPvP {
             // Minions resolve to their player owner so they share that owner's team.
             CharacterMaster owner = ArenaMatch.PlayerOwner(master);
             ArenaMatch match = ArenaMatch.Instance;
-            ArenaPlayer slot = match ? match.Find(owner) : null;
+            ArenaPlayer player = match ? match.Find(owner) : null;
             NetworkUser human = owner && owner.playerCharacterMasterController ? owner.playerCharacterMasterController.networkUser : null;
             // Only humans and arena bots, or their minions, are moved. Every other master keeps
             // its team.
-            if (!human && (slot == null || !slot.IsBot)) return;
+            if (!human && (player == null || !player.IsBot)) return;
             // In side modes the index is 0 or 1. In free-for-all, bots count down from the last
             // slot and humans take roster slots from the front.
-            int team = match && match.Rules != null && match.Rules.Mode != ArenaMode.FFA ? (slot != null ? slot.Side : match.SideFor(human))
-                : slot != null && slot.IsBot ? slots.Count - 1 - slot.BotOrdinal : roster.GetOrAssign(human.id);
+            int team = match && match.Rules != null && match.Rules.Mode != ArenaMode.FFA ? (player != null ? player.Side : match.SideFor(human))
+                : player != null && player.IsBot ? slots.Count - 1 - player.BotOrdinal : roster.GetOrAssign(human.id);
             // A negative index means no slot is left. The warning shows once until Restore.
             if (team < 0) {
                 if (!warnedCapacity) { Plugin.Warn("Arena player-team capacity reached. Return to the lobby before adding more new player identities."); warnedCapacity = true; }
