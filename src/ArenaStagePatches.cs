@@ -23,8 +23,8 @@ namespace ArenaPvP
         {
             if (!Plugin.Active || !NetworkServer.active) return;
             var scene = ArenaReplay.MapFor(__instance);
-            if (!scene && (bool)ArenaLobby.Instance) scene = ArenaLobby.Instance.LockWinner();
-            if ((bool)scene) __instance.nextStageScene = scene;
+            if (!scene && ArenaLobby.Instance) scene = ArenaLobby.Instance.LockWinner();
+            if (scene) __instance.nextStageScene = scene;
         }
     }
     [HarmonyPatch(typeof(PreGameController), "StartLaunch")]
