@@ -42,7 +42,7 @@ namespace ArenaPvP
         /// takes a level, and a value of zero or more is a pickup index.
         /// </summary>
         int essence = -1; string signature = ""; readonly List<int> actions = new List<int>();
-        readonly Dictionary<int, Sprite> cubes = new Dictionary<int, Sprite>();
+        readonly Dictionary<int, Sprite> essenceIcons = new Dictionary<int, Sprite>();
         TMP_Text[] mapCaptions = new TMP_Text[0];
         RoR2.UI.MPButton[] buttons = new RoR2.UI.MPButton[0];
         readonly List<UnityEngine.Object> ownedArt = new List<UnityEngine.Object>();
@@ -157,10 +157,10 @@ namespace ArenaPvP
             }
             // pickerClose is given the picker state, W held and unscaled time each frame. When it
             // returns true, the picker closes and the drill-down resets.
-            bool reopenHeld = pickerClose.Update(picker, Input.GetKey(KeyCode.W), Time.unscaledTime);
-            if (reopenHeld)
+            bool doubleTapped = pickerClose.Update(picker, Input.GetKey(KeyCode.W), Time.unscaledTime);
+            if (doubleTapped)
                 picker = false;
-            if (reopenHeld) { essence = -1; signature = ""; rewardArrival.Dismiss(); DestroyNative(); SetCursor(false); }
+            if (doubleTapped) { essence = -1; signature = ""; rewardArrival.Dismiss(); DestroyNative(); SetCursor(false); }
             // nativeWasOpen is set only by CommitPanel and cleared by DestroyNative. A panel that
             // vanished any other way leaves it set, and this resets the picker and vote state to
             // match.
@@ -179,11 +179,11 @@ namespace ArenaPvP
                 // offer.
                 if (essence >= 0 && !v.Items.Any(p => (int)ItemPool.Category(p) == essence)) essence = -1;
                 string s = "reward:" + v.UserId + ":" + v.OfferId + ":" + essence + ":" + v.CanLevel;
-                bool revealedBottom = rewardChoices.Update(v.Items);
+                bool choicesChanged = rewardChoices.Update(v.Items);
                 // The signature holds no item contents. A rebuild happens when offer, essence or
                 // CanLevel change, or when rewardChoices reports a change. Clearing signature
                 // anywhere forces the next rebuild.
-                if (signature != s || revealedBottom) { BuildReward(v); signature = s; }
+                if (signature != s || choicesChanged) { BuildReward(v); signature = s; }
                 if (subtitle) subtitle.text = RewardSubtitle(v);
                 for (int i = 0; i < buttons.Length && i < actions.Count; i++)
                 {
@@ -471,8 +471,8 @@ namespace ArenaPvP
             // a pause menu is visible.
             if (UnityEngine.Networking.NetworkManager.IsSceneLoadingAsynchronously || !Stage.instance) return true;
             if (PauseScreenController.instancesList.Any(p => p && p.mainPanel && p.mainPanel.gameObject.activeInHierarchy)) return true;
-            var view = Selected;
-            var body = view && view.master ? view.master.GetBody() : null;
+            var user = Selected;
+            var body = user && user.master ? user.master.GetBody() : null;
             // With no body, or a dead one, nothing here blocks opening, so the picker can open
             // while waiting to respawn.
             if (!body || !body.healthComponent || !body.healthComponent.alive) return false;
@@ -530,16 +530,16 @@ namespace ArenaPvP
             // be used.
             var navigation = continueButton.navigation; navigation.selectOnLeft = lobbyReady ? lobbyButton : null;
             continueButton.navigation = navigation;
-            var cursorSystem = Selected ? Selected.localUser.eventSystem : null;
+            var system = Selected ? Selected.localUser.eventSystem : null;
             // Picks a default end-screen button when the screen first appears or the selection is
             // lost. After that, the player's own selection is left alone.
-            if ((continueReady || lobbyReady) && cursorSystem
-                && (!endScreenWasVisible || !cursorSystem.currentSelectedGameObject))
-                cursorSystem.SetSelectedGameObject(continueReady ? continueButton.gameObject : lobbyButton.gameObject);
-            if (!finished && endScreenWasVisible && cursorSystem && cursorSystem.currentSelectedGameObject
-                && cursorSystem.currentSelectedGameObject.transform.IsChildOf(boardRoot.transform))
+            if ((continueReady || lobbyReady) && system
+                && (!endScreenWasVisible || !system.currentSelectedGameObject))
+                system.SetSelectedGameObject(continueReady ? continueButton.gameObject : lobbyButton.gameObject);
+            if (!finished && endScreenWasVisible && system && system.currentSelectedGameObject
+                && system.currentSelectedGameObject.transform.IsChildOf(boardRoot.transform))
                 // Clear a selection left on the hidden end screen.
-                cursorSystem.SetSelectedGameObject(null);
+                system.SetSelectedGameObject(null);
             // Remembered so the next frame can detect the end screen appearing or disappearing.
             endScreenWasVisible = finished;
             if (v == null || lobby) return;
@@ -675,7 +675,7 @@ namespace ArenaPvP
         /// </summary>
         Sprite EssenceIcon(int id)
         {
-            if (cubes.TryGetValue(id, out var cached)) return cached;
+            if (essenceIcons.TryGetValue(id, out var cached)) return cached;
             var c = id >= 100 ? new Color(.4f,.85f,1f) : EssenceColor((EssenceKind)id);
             var tex = new Texture2D(64, 64, TextureFormat.RGBA32, false);
             tex.filterMode = FilterMode.Point;
@@ -690,7 +690,7 @@ namespace ArenaPvP
                 // 0.64 on the right.
                 tex.SetPixel(x, y, id == 100 ? (plus ? c : Color.clear) : gem ? c * (rim ? 1f : dx < 0 ? .42f : .64f) : Color.clear);
             }
-            tex.Apply(); var icon = Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f)); cubes[id] = icon; ownedArt.Add(icon); ownedArt.Add(tex); return icon;
+            tex.Apply(); var icon = Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f)); essenceIcons[id] = icon; ownedArt.Add(icon); ownedArt.Add(tex); return icon;
         }
         static string EssenceName(EssenceKind k) { return k == EssenceKind.Expansion ? "DLC Special" : k.ToString(); }
         static Color EssenceColor(EssenceKind k) { switch (k) { case EssenceKind.Green: return new Color(.47f,.96f,.31f); case EssenceKind.Red: return new Color(1,.3f,.3f); case EssenceKind.Lunar: return new Color(.4f,.7f,1); case EssenceKind.Void: return new Color(.83f,.5f,1); case EssenceKind.Equipment: return new Color(1,.65f,.24f); case EssenceKind.Boss: return new Color(1,.9f,.3f); case EssenceKind.Expansion: return new Color(.6f,.95f,.84f); default: return Color.white; } }
