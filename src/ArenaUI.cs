@@ -327,7 +327,7 @@ namespace ArenaPvP
             heading = view.ScrapTier >= 0
                 ? "Scrapper: " + ItemPool.TierName(view.ScrapTier)
                 : essence < 0
-                    ? (view.Selection == 3 ? "Your Command Essence" : "What is your Command?")
+                    ? (view.Selection == (int)ItemSelection.Weighted ? "Your Command Essence" : "What is your Command?")
                     : EssenceName((EssenceKind)essence) + " Command Essence";
             // The overview puts every option in one row (at least 1 column) with 112 px cells. An
             // essence list uses 16 columns of 64 px.
@@ -491,7 +491,7 @@ namespace ArenaPvP
                     ? "\nNo available choices. Scrap an item to make room; this reward stays banked."
                     : v.WaitingChoice ? "\nChoose one pickup or level to unlock respawning. Timer: " + Seconds(v.Respawn)
                     : v.ScrapTier >= 0 ? "\nChoose a same-tier item" + (v.LevelEnabled ? " or personal XP" : "") + ". Going back keeps this reward's choices."
-                    : v.Selection == 3 ? "\nOpen your rolled essence or take XP. Going back keeps the same essence."
+                    : v.Selection == (int)ItemSelection.Weighted ? "\nOpen your rolled essence or take XP. Going back keeps the same essence."
                     : "\nChoose an essence, then a pickup. Opening an essence does not spend a reward.");
         }
         void UpdateHud(MatchView v, bool lobby)
@@ -503,7 +503,7 @@ namespace ArenaPvP
             bool finished = !lobby && v != null && v.Finished;
             if (!continueText) continueText = continueButton.GetComponentInChildren<TMP_Text>();
             if (continueText) continueText.text = v != null && v.HasContinueVote ? "Withdraw Continue vote"
-                : v != null && v.Mode == 2 ? "Continue" : "Continue (+20 kills)";
+                : v != null && v.Mode == (int)ArenaMode.KOTH ? "Continue" : "Continue (+20 kills)";
             if (!playAgainText) playAgainText = playAgainButton.GetComponentInChildren<TMP_Text>();
             playAgainText.text = v != null && v.HasPlayAgainVote ? "Withdraw Play Again vote" : "Play Again";
             bool host = ArenaNetwork.IsHostUser(Selected);
@@ -560,7 +560,7 @@ namespace ArenaPvP
                     sb.Append("Continue votes: ").Append(v.ContinueVotes).Append('/').Append(v.ContinueVoters)
                         .Append(" · ").Append(v.ContinueRequired).Append(" needed for a majority")
                         .Append(v.HasContinueVote ? " · You voted Continue" : "")
-                        .Append("\nItems, levels and scores carry over. ").Append(v.Mode == 2
+                        .Append("\nItems, levels and scores carry over. ").Append(v.Mode == (int)ArenaMode.KOTH
                             ? "The focus capture target increases."
                             : "The target rises by 20 kills.")
                         .Append("\nPlay Again starts fresh on this map and mode. Choose one vote; click again to withdraw.")
