@@ -362,14 +362,14 @@ namespace ArenaPvP
 
             var viewport = new GameObject("Rules viewport", typeof(RectTransform), typeof(Image), typeof(RectMask2D), typeof(ScrollRect));
             viewport.transform.SetParent(panel.transform, false);
-            var view = viewport.GetComponent<RectTransform>();
-            view.anchorMin = new Vector2(0.21f, 0f);
-            view.anchorMax = Vector2.one;
-            view.offsetMin = new Vector2(0f, 90f);
-            view.offsetMax = new Vector2(-22f, -150f);
+            var viewportRect = viewport.GetComponent<RectTransform>();
+            viewportRect.anchorMin = new Vector2(0.21f, 0f);
+            viewportRect.anchorMax = Vector2.one;
+            viewportRect.offsetMin = new Vector2(0f, 90f);
+            viewportRect.offsetMax = new Vector2(-22f, -150f);
             viewport.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.12f);
             var contentObject = new GameObject("Gameplay rules", typeof(RectTransform), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
-            contentObject.transform.SetParent(view, false);
+            contentObject.transform.SetParent(viewportRect, false);
             content = contentObject.GetComponent<RectTransform>();
             content.anchorMin = new Vector2(0f, 1f);
             content.anchorMax = Vector2.one;
@@ -383,7 +383,7 @@ namespace ArenaPvP
             layout.childForceExpandHeight = false;
             contentObject.GetComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             scroll = viewport.GetComponent<ScrollRect>();
-            scroll.viewport = view;
+            scroll.viewport = viewportRect;
             scroll.content = content;
             scroll.horizontal = false;
             scroll.scrollSensitivity = 45f;
