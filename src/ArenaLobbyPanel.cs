@@ -37,8 +37,7 @@ namespace ArenaPvP {
       if (!category || definition == null || categories.ContainsKey(category)) return;
       // Only these two headers are taken over. Karma is only hidden.
       if (definition.displayToken != "RULE_HEADER_ARTIFACTS" && definition.displayToken != "RULE_HEADER_KARMA") return;
-      CategoryView view = new CategoryView(category, definition.displayToken == "RULE_HEADER_KARMA");
-      categories.Add(category, view);
+      categories.Add(category, new CategoryView(category, definition.displayToken == "RULE_HEADER_KARMA"));
       Plugin.Log("RiskOfArena lobby registered " + definition.displayToken + " on " + category.name + ".");
     }
 
